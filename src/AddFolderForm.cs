@@ -270,9 +270,9 @@ internal sealed class AddFolderForm : Form
             _error.Text = duplicate;
             return;
         }
-        // OneWay needs no call; any other policy is applied to every pair with the same source
+        // AddOnly needs no call; any other policy is applied to every pair with the same source
         // path (case-insensitive) on the same volume.
-        if (_policy != MirrorPolicy.OneWay && _model.LocateSource(_source) is (var vol, var rel) && vol is not null && rel is not null)
+        if (_policy != MirrorPolicy.AddOnly && _model.LocateSource(_source) is (var vol, var rel) && vol is not null && rel is not null)
             foreach (var pair in _model.Config.Pairs.Where(p => string.Equals(p.SourceRelPath, rel, StringComparison.OrdinalIgnoreCase) && p.VolumeName == vol.Name))
                 _model.SetPolicy(pair.Id, _policy);
         // The banner is set before closing so the main window can show it once this dialog returns

@@ -140,7 +140,7 @@ public sealed partial class BackupModel
             {
                 if (OriginalFolder(p) is not { } original || !Directory.Exists(original)) continue;
                 var folders = new List<string> { original };
-                if (p.Direction != SyncDirection.OriginalToBackup && BackupFolderOf(p) is { } backup &&
+                if (p.Direction != SyncDirection.ToBackup && BackupFolderOf(p) is { } backup &&
                     Directory.Exists(backup))
                     folders.Add(backup);
                 wanted[p.Id] = folders.ToArray();
@@ -1004,7 +1004,7 @@ public sealed partial class BackupModel
             lock (_gate)
                 manifests = _extras.Manifests.TryGetValue(p.Id, out var have) ? new(have, StringComparer.Ordinal) : null;
             jobs.Add(new(p.Id, p.Name, original, backup,
-                new SyncRules(volume.IsFat | forgets) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
+                new SyncRules(volume.IsFat | forgets) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new HashSet<string>(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
         }
         if (jobs.Count == 0)
         {

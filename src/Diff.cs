@@ -1,12 +1,5 @@
 namespace KBackupBasic;
 
-/// <summary>
-/// Marks whether a planned copy creates a file absent at the destination or replaces one that
-/// differs.
-/// </summary>
-public enum ChangeKind { New, Modified }
-public enum Side { Backup, Active }
-
 public sealed record PlannedCopy(
     string From, string To, long Size, DateTime MTimeUtc,
     ChangeKind Kind, string Rel, Side Towards = Side.Backup,

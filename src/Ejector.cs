@@ -16,7 +16,7 @@ internal static class Ejector
         var involved = model.Config.Pairs.Where(p => p.Enabled && model.VolumeOf(p)?.Key == drive.Key).Select(p => p.Id).ToList();
         if (involved.Count > 0)
         {
-            var run = await model.Sync(involved, SyncTrigger.Eject, turbo: false, skipVerify: false);
+            var run = await model.Sync(involved, SyncTrigger.Eject, preview: false, allowLargeRemovals: false);
             // A null run counts as no problem and lets the eject go ahead; only a run that reports
             // not Ok stops it.
             if (run is not null && !run.Ok)

@@ -2,7 +2,6 @@
 
 using System.Drawing;
 using System.Windows.Forms;
-using Valnovik.Common.UI;
 
 namespace KBackupBasic
 {
@@ -11,39 +10,36 @@ namespace KBackupBasic
 
     internal sealed class PreviewWindow : ListWindow
     {
-        public PreviewWindow(BackupModel model, Color tone)
+        public PreviewWindow(BackupModel model, Color tone) : base("Preview changes", "")
         {
-            Text = Strings.PreviewTitle;
-            ClientSize = new Size(900, 760);
+            ClientSize = new Size(900, 560);
             // A minimum height of zero leaves the height unconstrained.
-            MinimumSize = new Size(900, 0);   // width resizable; height still takes its data
-
-            // The reserved width counts both buttons so the status label stops short of the widest
-            // set of actions.
-            int actW = BottomActionW(new Button[] { NewButton(Strings.CheckWorking), NewButton(Strings.Cancel) });
-            var status = new WatermarkLabel { Top = BottomActionTop(), Left = 16, Width = ClientSize.Width - actW - 28, Height = 56,
-                Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom, Image = Assets.Bubbles, Tint = tone };
+            MinimumSize = new Size(600, 0);   // width resizable; height still takes its data
+            List.Columns.Add("What the next sync would do", 860);
+            List.ForeColor = tone;
 
             // Checking again rebuilds the same view, so the button keeps working after each
             // refresh.
-            void showView(string s)
+            void showView(SyncRun run)
             {
-                list.Left = 16; list.Text = s;
-                status.Text = Strings.PreviousPreview;
-                BuildActions(new Button[] { NewButton(Strings.CheckWorking, (_, _) => showView(model.Check())) });
+                List.Items.Clear();
+                foreach (var line in run?.PreviewLines ?? []) List.Items.Add(line);
+                Note.Text = run is null ? "No preview yet."
+                    : string.Join("\n", new[] { run.Headline }.Concat(run.Notes).Concat(run.Errors));
             }
+            Action<SyncRun> ready = run => { if (!IsDisposed) showView(run); };
+            model.PreviewReady += ready;
+            FormClosed += (_, _) => model.PreviewReady -= ready;
 
-            ShowPlan(model, tone);
             // With no earlier preview the list opens empty rather than null.
-            showView(model.LastPreview ?? string.Empty);
+            showView(model.LastPreview);
 
             // The two buttons differ only in the final Sync flag; each closes the window once the
             // sync has been started.
-            var run = NewButton(Strings.SyncTitle, (_, _) => { model.Sync(null, SyncTrigger.Manual, false, true); Close(); });
-            var runOther = NewButton(Strings.SyncTitle, (_, _) => { model.Sync(null, SyncTrigger.Manual, false, false); Close(); });
-            Container.Controls.Add(status);
-            Controls.Add(Container);
-            Controls.Add(Actions);
+            AddButton("Close", Close);
+            AddButton("Sync and allow removals", () => { model.Sync(null, SyncTrigger.Manual, false, true); Close(); });
+            AddButton("Sync", () => { model.Sync(null, SyncTrigger.Manual, false, false); Close(); }, accent: true);
+            AddButton("Check again", () => model.Preview());
         }
     }
 }

@@ -9,8 +9,8 @@ public static class UiText
         if (m.Busy)
         {
             var p = m.Progress;
-            // Any stage other than Comparing is shown as syncing the current pair.
-            return p.Stage != SyncStage.Comparing ? $"Syncing “{p.PairName}”…" : "Checking for changes…";
+            // Any stage other than Scanning is shown as syncing the current pair.
+            return p.Stage != SyncStage.Scanning ? $"Syncing “{p.PairName}”…" : "Checking for changes…";
         }
         if (m.SyncBlocker is { } blocker) return blocker;
         int ready = m.ReadyPairs.Count;
@@ -24,7 +24,7 @@ public static class UiText
         {
             var p = m.Progress;
             // Formatted with the user's culture, e.g. 12345 becomes "12,345" in English.
-            if (p.Stage == SyncStage.Comparing)
+            if (p.Stage == SyncStage.Scanning)
                 return $"{p.Scanned.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)} files compared" +
                        (p.PairName.Length == 0 ? "" : " · " + p.PairName);
             // Shows the file in progress as one past those done, capped at the total so the last
