@@ -1,27 +1,6 @@
 // SKELETON: replaced by the engine work (issue 3). Delete once the real types exist.
 namespace KBackupBasic;
 
-public static class PathText
-{
-    public static string Full(string path) => throw new NotImplementedException();
-    public static bool Same(string a, string b) => throw new NotImplementedException();
-    public static bool Overlaps(string a, string b) => throw new NotImplementedException();
-    public static bool IsInsideOrSame(string path, string root) => throw new NotImplementedException();
-    public static string NameOf(string path) => throw new NotImplementedException();
-    public static string? Relative(string path, string root) => throw new NotImplementedException();
-    public static string[] Parts(string rel) => throw new NotImplementedException();
-    public static string ParentRel(string rel) => throw new NotImplementedException();
-    public static string LastPart(string rel) => throw new NotImplementedException();
-}
-
-public static class Fmt
-{
-    public static string When(DateTime utc) => throw new NotImplementedException();
-    public static string Count(int n, string noun) => throw new NotImplementedException();
-    public static string Bytes(long bytes) => throw new NotImplementedException();
-    public static string Duration(TimeSpan span) => throw new NotImplementedException();
-}
-
 public static class CloudFiles
 {
     public static bool IsCloudOnly(FileAttributes a) => throw new NotImplementedException();

@@ -44,33 +44,3 @@ namespace KBackupBasic
         public static void SaveExtras(this Store store, Extras extras) => throw new NotImplementedException();
     }
 }
-
-namespace Valnovik.Common
-{
-    public sealed record ProductInfo(string Name, string Company, string AppUserModelId)
-    {
-        public override string ToString() => Name;
-        public static implicit operator string(ProductInfo p) => p.Name;
-    }
-
-    public sealed class AppPaths
-    {
-        public static AppPaths ForCurrentUser(ProductInfo product) => throw new NotImplementedException();
-        public string SettingsFile => throw new NotImplementedException();
-        public string LocalDataDir => throw new NotImplementedException();
-        public string UninstallKey => throw new NotImplementedException();
-        public bool IsInstalledCopy(string path) => throw new NotImplementedException();
-    }
-
-    public sealed class SettingsStore<T>(string file) where T : new()
-    {
-        public string FilePath => file;
-        public T Load() => throw new NotImplementedException();
-        public void Save(T value) => throw new NotImplementedException();
-    }
-
-    public sealed class Log(string file)
-    {
-        public void Write(string line) => throw new NotImplementedException();
-    }
-}
