@@ -153,7 +153,7 @@ sealed class StatTile : Card
         {
             FlowDirection = FlowDirection.TopDown,
             WrapContents = false,
-            AutoSize = true,
+            AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             BackColor = Color.Transparent,
         };
         inner.Controls.Add(_value);

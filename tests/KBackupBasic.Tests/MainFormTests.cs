@@ -77,14 +77,14 @@ public sealed class MainFormTests : IDisposable
         var (model, form) = Open();
         using (form)
         {
+            Find<Button>(form, b => b.Text == "Quit KBackup").PerformClick();
+            Assert.Equal(1, _host.Quits);
+
             form.Close();
             Pump();
             Assert.False(form.IsDisposed);
             Assert.False(form.Visible);
             Assert.Equal(1, _host.Hidden);
-
-            Find<Button>(form, b => b.Text == "Quit KBackup").PerformClick();
-            Assert.Equal(1, _host.Quits);
 
             form.Show();
             _host.IsQuitting = true;
