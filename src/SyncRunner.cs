@@ -379,7 +379,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
             // carries it all, and the "/" checks keep "a" from matching "ab".
             if (job.Rules.Manifest is { } prior)
                 foreach (string prefix in plan.CarryPrefixes)
-                    nextManifest.UnionWith(prior.Where(k => prefix.Length == 0 || k == prefix + "/" || k.StartsWith(prefix + "/", StringComparison.Ordinal)));
+                    nextManifest.UnionWith(prior.Where(k => prefix.Length == 0 || k == prefix || k.StartsWith(prefix + "/", StringComparison.Ordinal)));
             NewManifests[job.PairId] = nextManifest;
 
             if (job.Rules.Manifest is null && !job.Rules.StrictMirror)

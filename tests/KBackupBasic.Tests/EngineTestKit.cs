@@ -1,0 +1,78 @@
+namespace KBackupBasic.Tests;
+
+/// <summary>A platform for engine tests: one folder tree, a settable free space, and a Recycle
+/// Bin that deletes. Files named "cloud*" look online-only, "fakedir*" look like folders.</summary>
+internal sealed class EngineTestPlatform(string root) : BackupPlatform
+{
+    public long? Free { get; set; }
+    public override string HomeFolder => root;
+    public override StorePaths Paths { get; } = new(Path.Combine(root, "s.json"), Path.Combine(root, "h.json"), Path.Combine(root, "log.txt"), Path.Combine(root, "tmp"));
+    public override string MachineId => "test";
+    public override string MachineName => "Test";
+    public override IReadOnlyList<string> OneDriveHints() => [];
+    public override string DriveSignature() => "test";
+    public override IReadOnlyList<VolumeInfo> Volumes() => [];
+    public override long? FreeBytes(string path) => Free;
+    public override string? VolumeRootOf(string path) => root;
+
+    public override string? Recycle(string path, bool insideOneDrive)
+    {
+        if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path);
+        return null;
+    }
+
+    public override FileAttributes ExtraAttributes(string path)
+    {
+        string name = Path.GetFileName(path);
+        return name.StartsWith("cloud") ? (FileAttributes)0x400000 : name.StartsWith("fakedir") ? FileAttributes.Directory : 0;
+    }
+}
+
+/// <summary>A temporary original and backup folder, removed afterwards.</summary>
+internal sealed class EngineSandbox : IDisposable
+{
+    public static readonly DateTime Old = new(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+    public static readonly DateTime New = Old.AddHours(5);
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "kb-engine-" + Guid.NewGuid().ToString("N"));
+    public string Original => Path.Combine(Root, "orig");
+    public string Backup => Path.Combine(Root, "backup");
+    public EngineTestPlatform Platform { get; }
+
+    public EngineSandbox()
+    {
+        Directory.CreateDirectory(Original);
+        Directory.CreateDirectory(Backup);
+        Platform = new(Root);
+    }
+
+    public static SyncRules Rules(SyncDirection d = SyncDirection.ToBackup, MirrorPolicy p = MirrorPolicy.AddOnly) =>
+        new(false) { Direction = d, Policy = p, OneDriveNames = false };
+
+    public string Put(string dir, string rel, string text = "data", DateTime? mtime = null)
+    {
+        string path = Path.Combine(dir, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        File.SetLastWriteTimeUtc(path, mtime ?? Old);
+        return path;
+    }
+
+    public bool Has(string dir, string rel) => File.Exists(Path.Combine(dir, rel)) || Directory.Exists(Path.Combine(dir, rel));
+
+    public PairPlan Plan(SyncRules rules) => new Planner(rules, Platform, CancellationToken.None, () => { }).Build(Original, Backup);
+
+    public (SyncRun Run, SyncRunner Runner) Sync(SyncRules rules, bool preview = false, bool allowRemovals = false,
+        CancellationToken token = default, Action<string>? afterEachCopy = null)
+    {
+        var job = new SyncJob(Guid.Empty, "Pair", Original, Backup, rules);
+        var runner = new SyncRunner([job], Platform, token, SyncTrigger.Manual, _ => { })
+        { PreviewOnly = preview, AllowLargeRemovals = allowRemovals, AfterEachCopy = afterEachCopy };
+        return (runner.Run(), runner);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
