@@ -17,6 +17,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
     private readonly Icon _alertIcon;
 
     private MainForm _window;
+    private PreviewWindow? _preview;
 
     // ---- Timing ------------------------------------------------------------
     // A 5-second drive poll, a 1.5-second debounce behind device broadcasts, and a
@@ -58,6 +59,14 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
         _model.Changed += () => _trayDirty = true;
         _model.AddFolderRequested += () => OnUi(OpenAddFolder);
         _model.RunFinished += Announce;
+        // A finished preview opens its window, from the tray or the main window alike; one
+        // already open refreshes itself instead.
+        _model.PreviewReady += _ => OnUi(() =>
+        {
+            if (_quitting || _preview is { IsDisposed: false }) return;
+            _preview = new PreviewWindow(_model, Ui.Blue);
+            _preview.Show(OwnerWindow());
+        });
 
         _trayTick.Tick += (_, _) =>
         {
