@@ -76,7 +76,7 @@ internal static class LoginItem
         {
             if (on)
             {
-                string? exe = Environment.ProcessPath;
+                string? exe = Application.ExecutablePath;
                 // Checked before any registry write, so a failure here leaves both keys as they
                 // were.
                 if (exe == null) return "Windows didn't say where KBackup is, so it can't be added to the sign-in list.";

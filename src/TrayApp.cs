@@ -100,7 +100,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
 
         // Start at sign-in is switched on once per install, only from the installed
         // copy, and never over a choice the user has made since.
-        string? ownPath = Environment.ProcessPath;
+        string? ownPath = Application.ExecutablePath;
         bool installed = ownPath is not null && AppPaths.ForCurrentUser(Identity.Product).IsInstalledCopy(ownPath);
         // MarkSignInDefaultApplied is recorded before the entry is written, so the default is
         // attempted at most once even if setting it fails.
