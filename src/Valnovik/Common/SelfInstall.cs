@@ -30,9 +30,10 @@ public static class SelfInstall
         var paths = AppPaths.ForCurrentUser(product);
         // The program's own file; Environment.ProcessPath would be the runtime under Mono.
         var exe = Application.ExecutablePath;
+        bool uninstall = args.Contains(UninstallSwitch, StringComparer.OrdinalIgnoreCase);
         try
         {
-            if (args.Any(a => string.Equals(a, UninstallSwitch, StringComparison.OrdinalIgnoreCase)))
+            if (uninstall)
             {
                 Uninstall(product, paths, exe);
                 return false;
@@ -50,7 +51,7 @@ public static class SelfInstall
         {
             new Log(Path.Combine(paths.LocalDataDir, $"{product}.log")).Write($"Install step failed: {e.Message}");
             // A copy that can't install still runs from where it is; a failed uninstall stops.
-            return !args.Contains(UninstallSwitch, StringComparer.OrdinalIgnoreCase);
+            return !uninstall;
         }
     }
 
