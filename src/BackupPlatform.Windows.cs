@@ -154,6 +154,50 @@ internal sealed class WindowsPlatform : BackupPlatform
     public override string DriveSignature()
     { try { return string.Join("", Environment.GetLogicalDrives()); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return ""; } }
 
+    /// <summary>
+    /// The home folder as "This PC", then each ready drive, named and identified by what Windows
+    /// says of it. A drive inside the home folder is already part of it, and one that is no real
+    /// disk (a RAM or unknown drive, such as a system's own pseudo file systems) is left out.
+    /// </summary>
+    public override IReadOnlyList<VolumeInfo> Volumes()
+    {
+        var list = new List<VolumeInfo> { new(VolumeInfo.ThisPcId, "This PC", HomeFolder) };
+        // Mono gives no system folder; there the drive holding the home folder is the system's.
+        var systemRoot = Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : HomeFolder);
+        DriveInfo[] drives;
+        try { drives = DriveInfo.GetDrives(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return list; }
+        foreach (var d in drives)
+        {
+            try
+            {
+                if (d.DriveType is DriveType.Ram or DriveType.Unknown or DriveType.NoRootDirectory || !d.IsReady) continue;
+                if (PathText.IsInsideOrSame(d.Name, HomeFolder)) continue;
+                // Without the volume call a drive is still listed, by its kind and with no id.
+                (string? Label, string? Serial, string? FileSystem) details = default;
+                try { details = Native.VolumeDetails(d.Name); }
+                catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+                var (label, serial, fileSystem) = details;
+                var name = !string.IsNullOrWhiteSpace(label) ? label!
+                    : d.DriveType == DriveType.Removable ? "USB Drive" : "Local Disk";
+                list.Add(new(serial, name, d.Name, systemRoot is not null && PathText.Same(d.Name, systemRoot),
+                    fileSystem is not null && (fileSystem.Equals("FAT", StringComparison.OrdinalIgnoreCase) ||
+                        fileSystem.Equals("FAT32", StringComparison.OrdinalIgnoreCase) || fileSystem.Equals("exFAT", StringComparison.OrdinalIgnoreCase))));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+        return list;
+    }
+
+    // A salted SHA-256: the same for the same machine on every run, and nothing of the GUID or the
+    // names can be read back from what is written on a drive.
+    private static string HashMachineId(string raw)
+    {
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        var hash = sha.ComputeHash(Encoding.UTF8.GetBytes("KBackup machine|" + raw));
+        return string.Concat(hash.Take(16).Select(b => b.ToString("x2")));
+    }
+
     private static string? ReadMachineGuid()
     {
         try

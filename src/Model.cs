@@ -86,6 +86,22 @@ public sealed class Store
         }
     }
 
+    /// <summary>As tolerant as LoadExtras: a box that can't be written costs the sidecar, never the sync.</summary>
+    public void SaveExtras(Extras extras)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ExtrasFile)!);
+            var tmp = ExtrasFile + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(extras));
+            File.Move(tmp, ExtrasFile, overwrite: true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        {
+            Log.Write($"Could not save {Path.GetFileName(ExtrasFile)}: {e.Message}");
+        }
+    }
+
     /// <summary>Failure is survivable - lost history is a shorter list, not a lost sync.</summary>
     public void Save(List<SyncRun> history)
     {

@@ -1,0 +1,269 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Valnovik.Common;
+
+namespace KBackupBasic.Tests;
+
+public class ModelTests
+{
+    private static async Task<SyncRun?> Within(Task<SyncRun> task, int ms = 15000) =>
+        await Task.WhenAny(task, Task.Delay(ms)) == task ? task.Result : null;
+
+    private static TaskCompletionSource<SyncRun> NextRun(BackupModel m)
+    {
+        var next = new TaskCompletionSource<SyncRun>(TaskCreationOptions.RunContinuationsAsynchronously);
+        m.RunFinished += r => next.TrySetResult(r);
+        return next;
+    }
+
+    [Fact]
+    public async Task SettingsHistoryExtrasAndLogSurviveARestart()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        pf.Hints = () => [od];
+        var docs = pf.Folder("home", "Documents");
+        var gone = new RecycledItem(Guid.NewGuid(), Path.Combine(docs, "old.txt"), DateTime.UtcNow);
+        var kept = gone with { Path = Path.Combine(docs, "older.txt") };
+        new Store(pf).SaveExtras(new Extras { Recycled = { gone, kept } });
+        pf.InRecycleBin.Add(gone.Path);
+
+        var m = new BackupModel(pf);
+        Assert.Null(m.AddPair(docs, Path.Combine(od, "Docs")));
+        m.SetSchedule(60);
+        Assert.NotNull(await m.Sync());
+        Assert.Equal(1, m.Restore([gone, kept]));
+
+        var again = new BackupModel(pf);
+        var pair = Assert.Single(again.Config.Pairs);
+        Assert.True(pair.IsThisPc);
+        Assert.Equal(("Documents", "Docs"), (pair.SourceRelPath, pair.BackupRelPath));
+        Assert.Equal(60, again.Config.ScheduleMinutes);
+        Assert.Equal(SyncTrigger.Manual, Assert.Single(again.History).Trigger);
+        Assert.Equal(kept, Assert.Single(again.Recycled));
+        Assert.Contains("Sync started (Manual): Documents", pf.LogText);
+        Assert.Contains("Restored from the Recycle Bin: " + gone.Path, pf.LogText);
+        Assert.True(File.Exists(Path.Combine(pf.Dir, "local", "extras.json")));
+    }
+
+    [Fact]
+    public void OneDriveIsFoundFromTheEnvironmentAndAChosenFolderWinsWhileItExists()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive - Contoso");
+        var chosen = pf.Folder("Cloud");
+        pf.Hints = new WindowsPlatform().OneDriveHints;
+        var was = Environment.GetEnvironmentVariable("OneDrive");
+        try
+        {
+            Environment.SetEnvironmentVariable("OneDrive", od);
+            var m = new BackupModel(pf);
+            Assert.Equal(od, m.OneDriveRoot);
+            Assert.Equal((true, "OneDrive - Contoso"), UiText.OneDriveChip(m));
+            m.SetOneDriveRootPath(chosen);
+            Assert.Equal(chosen, new BackupModel(pf).OneDriveRoot);
+            Assert.Equal("OneDrive (Cloud)", UiText.OneDriveChip(m).Text);
+            Directory.Delete(chosen);
+            Assert.Equal(od, m.OneDriveRoot);
+        }
+        finally { Environment.SetEnvironmentVariable("OneDrive", was); }
+    }
+
+    [Fact]
+    public void TheMachinesOwnDrivesAreNamedThroughTheVolumeCall()
+    {
+        var w = new WindowsPlatform();
+        var volumes = w.Volumes();
+        Assert.Equal(VolumeInfo.ThisPcId, volumes[0].Id);
+        var system = Assert.Single(volumes, v => v.IsSystem);
+        Assert.Equal(Path.GetPathRoot(w.HomeFolder), system.Root);
+        Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}$", system.Id);
+        Assert.Equal(system.Id, w.Volumes().Single(v => v.IsSystem).Id);
+        Assert.Matches("^[0-9a-f]{32}$", w.MachineId);
+        Assert.Equal(w.MachineId, new WindowsPlatform().MachineId);
+    }
+
+    // As root, a folder bind-mounted under /media is this machine's way of plugging in a drive.
+    [Fact]
+    public async Task APluggedInDriveIsNoticedItsChoicesComeBackItSyncsAndItsGoingIsLogged()
+    {
+        if (Environment.UserName != "root") return;
+        using var pf = new ModelPlatform { Live = new WindowsPlatform() };
+        var od = pf.Folder("OneDrive");
+        pf.Hints = () => [od];
+        var stick = pf.Folder("stick");
+        pf.Folder("stick", "Photos");
+        pf.Folder("stick", "Music-EXT");
+        Directory.CreateDirectory(Path.GetDirectoryName(Store.ProfilePath(stick))!);
+        File.WriteAllText(Store.ProfilePath(stick), JsonSerializer.Serialize(
+            new DriveProfile { Machine = pf.MachineId, Pairs = [new("Photos", "Photos", true)] }, Store.ProfileJson));
+        var name = "KBTEST" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var media = "/media/" + name;
+
+        var m = new BackupModel(pf) { DriveConnectDelay = TimeSpan.FromMilliseconds(50) };
+        m.SetAutoExt(true);
+        m.Start(syncIfConnected: false);
+        var synced = NextRun(m);
+        Directory.CreateDirectory(media);
+        try
+        {
+            if (Run("mount", $"--bind \"{stick}\" \"{media}\"") != 0) return;
+            m.NoticeDriveChanges();
+            var drive = Assert.Single(m.Volumes, v => v.Root == media);
+            Assert.Equal(name, drive.Name);
+            Assert.NotNull(drive.Id);
+            Assert.False(drive.IsSystem || drive.IsFat);
+            var pairs = m.Config.Pairs.Where(p => p.VolumeId == drive.Id).ToList();
+            Assert.Equal(["Photos", "Music-EXT"], pairs.Select(p => p.SourceRelPath));
+            Assert.Equal(SyncTrigger.DriveConnected, (await Within(synced.Task))?.Trigger);
+            Assert.All(m.Rows, r => Assert.True(r.Connected));
+            m.FinishProfileWrites();
+            Assert.Equal(2, new Store(pf).ReadProfile(stick)?.Pairs.Count);
+        }
+        finally
+        {
+            Run("umount", $"\"{media}\"");
+            Directory.Delete(media);
+        }
+        m.NoticeDriveChanges();
+        m.Stop();
+        Assert.Contains("Drive disconnected", pf.LogText);
+        Assert.All(m.Rows, r => Assert.False(r.Connected));
+    }
+
+    private static int Run(string file, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })!;
+        p.WaitForExit();
+        return p.ExitCode;
+    }
+
+    [Fact]
+    public async Task ReconnectingADriveSyncsItAtMostOncePerThrottle()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        pf.Hints = () => [od];
+        var stick = pf.Folder("stick");
+        var drive = new VolumeInfo("AB12-CD34", "STICK", stick);
+        var m = new BackupModel(pf) { DriveConnectDelay = TimeSpan.FromMilliseconds(10) };
+        m.Start(syncIfConnected: false);
+        pf.Drives.Add(drive);
+        m.NoticeDriveChanges();
+        Assert.Null(m.AddPair(pf.Folder("stick", "Photos"), Path.Combine(od, "Photos")));
+
+        var runs = 0;
+        m.RunFinished += _ => Interlocked.Increment(ref runs);
+        // A sync that should come is waited for in full; one that shouldn't, for a while.
+        async Task Reconnect(bool syncs)
+        {
+            var next = NextRun(m);
+            pf.Drives.Clear();
+            m.NoticeDriveChanges();
+            pf.Drives.Add(drive);
+            m.NoticeDriveChanges();
+            await Within(next.Task, syncs ? 15000 : 500);
+        }
+        await Reconnect(syncs: true);
+        Assert.Equal(1, runs);
+        await Reconnect(syncs: false);
+        Assert.Equal(1, runs);
+        m.AutoSyncThrottle = TimeSpan.Zero;
+        await Reconnect(syncs: true);
+        Assert.Equal(2, runs);
+        m.SetAutoSyncOnConnect(false);
+        await Reconnect(syncs: false);
+        Assert.Equal(2, runs);
+        Assert.Contains("Drive disconnected: AB12-CD34", pf.LogText);
+        m.Stop();
+    }
+
+    [Theory]
+    [InlineData("AB12-CD34", "STICK", "AB12-CD34", "Other", true)]
+    [InlineData("AB12-CD34", "STICK", "9999-0000", "STICK", false)]
+    [InlineData(null, "STICK", "9999-0000", "stick", true)]
+    [InlineData("AB12-CD34", "STICK", null, "STICK", true)]
+    [InlineData(null, "STICK", null, "PHOTOS", false)]
+    public void PairsFindTheirDriveByIdOrByNameWhereEitherHasNone(string? pairId, string pairName, string? driveId, string driveName, bool found)
+    {
+        using var pf = new ModelPlatform();
+        var root = pf.Folder("drive");
+        var pair = new FolderPair { VolumeId = pairId, VolumeName = pairName, SourceRelPath = "Photos/2024" };
+        var (volume, path) = Locations.ResolveOriginal(pair, [new(driveId, driveName, root)], pf);
+        Assert.Equal(found, volume is not null);
+        Assert.Equal(found ? Path.Combine(root, "Photos", "2024") : null, path);
+        // A this-PC pair always finds the home folder, and a folder there belongs to it, not to the
+        // drive the home folder is on.
+        var home = new FolderPair { VolumeId = VolumeInfo.ThisPcId, SourceRelPath = "Documents" };
+        Assert.Equal(Path.Combine(pf.HomeFolder, "Documents"), Locations.ResolveOriginal(home, [], pf).Path);
+        var outer = new VolumeInfo("1111-2222", "Disk", pf.Dir, IsSystem: true);
+        Assert.Equal(VolumeInfo.ThisPcId, Locations.VolumeContaining(Path.Combine(pf.HomeFolder, "x"), [outer], pf)?.Id);
+        Assert.Equal(outer, Locations.VolumeContaining(root, [outer], pf));
+    }
+
+    [Theory]
+    [InlineData("machine-a", false, false, false, 1)]
+    [InlineData("machine-b", false, false, false, 0)]
+    [InlineData("machine-b", true, false, false, 1)]
+    [InlineData("machine-a", false, true, false, 1)]
+    [InlineData("machine-a", false, false, true, 0)]
+    public void ADrivesSavedChoicesComeBackOnlyWhereAllowed(string savedBy, bool share, bool hasPairs, bool system, int pairsAfter)
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        pf.Hints = () => [od];
+        var stick = pf.Folder("stick", "Photos");
+        stick = Path.GetDirectoryName(stick)!;
+        var drive = new VolumeInfo("AB12-CD34", "STICK", stick, IsSystem: system);
+        pf.Drives.Add(drive);
+        Directory.CreateDirectory(Path.GetDirectoryName(Store.ProfilePath(stick))!);
+        File.WriteAllText(Store.ProfilePath(stick), JsonSerializer.Serialize(
+            new DriveProfile { Machine = savedBy, Pairs = [new("Photos", "Photos", true)] }, Store.ProfileJson));
+        var m = new BackupModel(pf);
+        m.SetShareProfiles(share);
+        if (hasPairs) Assert.Null(m.AddPair(Path.Combine(stick, "Photos"), Path.Combine(od, "Photos")));
+
+        m.ImportProfileIfNeeded(drive);
+        Assert.Equal(pairsAfter, m.Config.Pairs.Count);
+        Assert.Equal(savedBy != pf.MachineId && !share, pf.LogText.Contains("by another computer"));
+    }
+
+    [Fact]
+    public void SettingsRoundTripAndADamagedFileGivesFreshOnes()
+    {
+        using var pf = new ModelPlatform();
+        var store = new SettingsStore<AppConfig>(pf.Paths.SettingsFile);
+        var pair = new FolderPair
+        {
+            VolumeId = "AB12-CD34", VolumeName = "STICK", SourceRelPath = "Photos", BackupRelPath = "Backups/Photos",
+            Direction = SyncDirection.Both, Policy = MirrorPolicy.FollowDeletes, Excluded = ["Raw"],
+            LastSync = new DateTime(2025, 3, 1, 8, 0, 0, DateTimeKind.Utc), LastOk = true, LastSummary = "Up to date",
+        };
+        var config = new AppConfig { Pairs = [pair], AutoSyncOnConnect = false, SyncOnSave = true, ScheduleMinutes = 120,
+            AutoExt = true, ShareProfiles = true, OneDriveRootPath = "/x/OneDrive", HasCompletedFirstRun = true };
+        store.Save(config);
+        var back = store.Load();
+        Assert.Equal(JsonSerializer.Serialize(config), JsonSerializer.Serialize(back));
+        Assert.Equal(pair.Signature, back.Pairs[0].Signature);
+
+        File.WriteAllText(pf.Paths.SettingsFile, "{ not json");
+        Assert.Empty(store.Load().Pairs);
+        var s = new Store(pf);
+        File.WriteAllText(Path.Combine(pf.Folder("local"), "extras.json"), "[]");
+        Assert.Empty(s.LoadExtras().Recycled);
+    }
+
+    [Fact]
+    public void InsideOneDriveARemovedItemIsDeletedAndElsewhereNeedsARecycleBin()
+    {
+        using var pf = new ModelPlatform();
+        var folder = pf.Folder("OneDrive", "Old");
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+        Assert.Null(pf.Recycle(folder, insideOneDrive: true));
+        Assert.False(Directory.Exists(folder));
+        Assert.Throws<FileNotFoundException>(() => pf.Recycle(folder, insideOneDrive: true));
+        var outside = pf.Folder("stick", "Old");
+        Assert.Throws<PlatformNotSupportedException>(() => pf.Recycle(outside, insideOneDrive: false));
+        Assert.True(Directory.Exists(outside));
+    }
+}
