@@ -181,8 +181,7 @@ internal sealed class WindowsPlatform : BackupPlatform
                 var name = !string.IsNullOrWhiteSpace(label) ? label!
                     : d.DriveType == DriveType.Removable ? "USB Drive" : "Local Disk";
                 list.Add(new(serial, name, d.Name, systemRoot is not null && PathText.Same(d.Name, systemRoot),
-                    fileSystem is not null && (fileSystem.Equals("FAT", StringComparison.OrdinalIgnoreCase) ||
-                        fileSystem.Equals("FAT32", StringComparison.OrdinalIgnoreCase) || fileSystem.Equals("exFAT", StringComparison.OrdinalIgnoreCase))));
+                    fileSystem?.ToUpperInvariant() is "FAT" or "FAT32" or "EXFAT"));
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }

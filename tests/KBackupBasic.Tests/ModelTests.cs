@@ -79,6 +79,8 @@ public class ModelTests
         Assert.Equal(Path.GetPathRoot(w.HomeFolder), system.Root);
         Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}$", system.Id);
         Assert.Equal(system.Id, w.Volumes().Single(v => v.IsSystem).Id);
+        Assert.Equal(system.Root, w.VolumeRootOf(Path.Combine(w.HomeFolder, "x")));
+        Assert.True(w.FreeBytes(w.HomeFolder) > 0);
         Assert.Matches("^[0-9a-f]{32}$", w.MachineId);
         Assert.Equal(w.MachineId, new WindowsPlatform().MachineId);
     }
