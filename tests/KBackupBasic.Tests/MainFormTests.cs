@@ -1,31 +1,9 @@
 namespace KBackupBasic.Tests;
 
-/// <summary>A fact that needs a display; skipped where there is none (CI runs these under Xvfb).</summary>
-public sealed class MainFormFactAttribute : FactAttribute
-{
-    public MainFormFactAttribute()
-    {
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-            Skip = "Needs a display (run under Xvfb).";
-    }
-}
-
 /// <summary>The main window as TrayApp makes it, over a model whose folders are all in a temp folder.</summary>
-[Collection("Forms")]
+[Collection("Dialogs display")]
 public sealed class MainFormTests : IDisposable
 {
-    private sealed class Platform(string root) : BackupPlatform
-    {
-        public override string HomeFolder => Path.Combine(root, "home");
-        public override StorePaths Paths => new(Path.Combine(root, "settings.json"), Path.Combine(root, "history.json"),
-            Path.Combine(root, "kbackup.log"), Path.Combine(root, "temp"));
-        public override string MachineId => "test-machine";
-        public override string MachineName => "TEST";
-        public override IReadOnlyList<string> OneDriveHints() => [Path.Combine(root, "OneDrive")];
-        public override string DriveSignature() => "";
-        public override IReadOnlyList<VolumeInfo> Volumes() => [new(VolumeInfo.ThisPcId, "This PC", HomeFolder)];
-    }
-
     private sealed class Host : IWindowHost
     {
         public bool IsQuitting { get; set; }
@@ -34,23 +12,19 @@ public sealed class MainFormTests : IDisposable
         public void WindowHiddenToTray() => Hidden++;
     }
 
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "kb-mainform-" + Guid.NewGuid().ToString("N"));
-    private readonly Platform _platform;
+    private readonly ModelPlatform _platform = new();
     private readonly Host _host = new();
     private readonly FolderPair _pair = new() { VolumeId = VolumeInfo.ThisPcId, VolumeName = "This PC", SourceRelPath = "Documents", BackupRelPath = "Documents" };
 
     public MainFormTests()
     {
-        _platform = new Platform(_root);
-        Directory.CreateDirectory(Path.Combine(_root, "home", "Documents", "Old"));
-        Directory.CreateDirectory(Path.Combine(_root, "OneDrive", "Documents"));
+        Directory.CreateDirectory(Path.Combine(_platform.HomeFolder, "Documents", "Old"));
+        var oneDrive = _platform.Folder("OneDrive", "Documents");
+        _platform.Hints = () => [Path.GetDirectoryName(oneDrive)!];
         new Store(_platform).Save(new AppConfig { Pairs = [_pair], HasCompletedFirstRun = true });
     }
 
-    public void Dispose()
-    {
-        try { Directory.Delete(_root, true); } catch (IOException) { }
-    }
+    public void Dispose() => _platform.Dispose();
 
     private (BackupModel Model, MainForm Form) Open()
     {
@@ -71,7 +45,7 @@ public sealed class MainFormTests : IDisposable
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().First(match);
 
-    [MainFormFact]
+    [DialogsDisplayFact]
     public void ClosingHidesToTheTrayUnlessQuitting()
     {
         var (model, form) = Open();
@@ -96,7 +70,7 @@ public sealed class MainFormTests : IDisposable
         model.Stop();
     }
 
-    [MainFormFact]
+    [DialogsDisplayFact]
     public void ShowTabAndTheTabsFollowTheModel()
     {
         var (model, form) = Open();
@@ -113,7 +87,7 @@ public sealed class MainFormTests : IDisposable
         model.Stop();
     }
 
-    [MainFormFact]
+    [DialogsDisplayFact]
     public void SettingsControlsChangeTheSettingsFile()
     {
         var (model, form) = Open();
@@ -136,7 +110,7 @@ public sealed class MainFormTests : IDisposable
         Assert.False(config.Notifications);
     }
 
-    [MainFormFact]
+    [DialogsDisplayFact]
     public void APairRowsTickSetsItsFolderOnAndOff()
     {
         var (model, form) = Open();
@@ -155,7 +129,7 @@ public sealed class MainFormTests : IDisposable
         model.Stop();
     }
 
-    [MainFormFact]
+    [DialogsDisplayFact]
     public void AChangeRaisedOffTheUiThreadShowsAndTheBannerDismisses()
     {
         var (model, form) = Open();
