@@ -161,7 +161,7 @@ internal sealed class WindowsPlatform : BackupPlatform
     /// </summary>
     public override IReadOnlyList<VolumeInfo> Volumes()
     {
-        var list = new List<VolumeInfo> { new(VolumeInfo.ThisPcId, "This PC", HomeFolder) };
+        var list = new List<VolumeInfo> { new(VolumeInfo.ThisPcId, "This PC", HomeFolder, IsSystem: true) };
         // Mono gives no system folder; there the drive holding the home folder is the system's.
         var systemRoot = Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : HomeFolder);
         DriveInfo[] drives;

@@ -67,6 +67,6 @@ public static class Locations
     {
         return volumes.Any(v => v.Id == VolumeInfo.ThisPcId)
             ? volumes
-            : volumes.Append(new VolumeInfo(VolumeInfo.ThisPcId, "This PC", platform.HomeFolder));
+            : volumes.Append(new VolumeInfo(VolumeInfo.ThisPcId, "This PC", platform.HomeFolder, IsSystem: true));
     }
 }

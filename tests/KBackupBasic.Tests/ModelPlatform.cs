@@ -26,7 +26,7 @@ internal sealed class ModelPlatform : BackupPlatform, IDisposable
     public HashSet<string> InRecycleBin { get; } = [];
 
     public override IReadOnlyList<VolumeInfo> Volumes() =>
-        [new(VolumeInfo.ThisPcId, "This PC", HomeFolder), .. Live?.Volumes().Skip(1) ?? Drives];
+        [new(VolumeInfo.ThisPcId, "This PC", HomeFolder, IsSystem: true), .. Live?.Volumes().Skip(1) ?? Drives];
 
     public override string DriveSignature() => Live?.DriveSignature() ?? string.Join("|", Drives.Select(d => d.Root));
     public override bool RestoreFromRecycleBin(string originalPath) => InRecycleBin.Remove(originalPath);

@@ -75,10 +75,10 @@ public class ModelTests
         var w = new WindowsPlatform();
         var volumes = w.Volumes();
         Assert.Equal(VolumeInfo.ThisPcId, volumes[0].Id);
-        var system = Assert.Single(volumes, v => v.IsSystem);
+        var system = Assert.Single(volumes.Skip(1), v => v.IsSystem);
         Assert.Equal(Path.GetPathRoot(w.HomeFolder), system.Root);
         Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}$", system.Id);
-        Assert.Equal(system.Id, w.Volumes().Single(v => v.IsSystem).Id);
+        Assert.Equal(system.Id, w.Volumes().Skip(1).Single(v => v.IsSystem).Id);
         Assert.Equal(system.Root, w.VolumeRootOf(Path.Combine(w.HomeFolder, "x")));
         Assert.True(w.FreeBytes(w.HomeFolder) > 0);
         Assert.Matches("^[0-9a-f]{32}$", w.MachineId);
@@ -115,6 +115,10 @@ public class ModelTests
             Assert.Equal(name, drive.Name);
             Assert.NotNull(drive.Id);
             Assert.False(drive.IsSystem || drive.IsFat);
+            // The chip names the drives plugged in, never the home folder.
+            Assert.Equal((true, string.Join(", ", m.ConnectedDriveNames)), UiText.DriveChip(m));
+            Assert.Contains(drive.DisplayName, m.ConnectedDriveNames);
+            Assert.DoesNotContain("This PC", m.ConnectedDriveNames);
             var pairs = m.Config.Pairs.Where(p => p.VolumeId == drive.Id).ToList();
             Assert.Equal(["Photos", "Music-EXT"], pairs.Select(p => p.SourceRelPath));
             Assert.Equal(SyncTrigger.DriveConnected, (await Within(synced.Task))?.Trigger);
