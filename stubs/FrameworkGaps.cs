@@ -19,9 +19,6 @@ namespace System.Collections.Generic
         public IEnumerator<T> GetEnumerator() => set.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => set.GetEnumerator();
 
-        public override bool Equals(object? obj) => obj is IReadOnlySet<T> other && set.SetEquals(other);
-        public override int GetHashCode() => Count;
-
         [return: NotNullIfNotNull(nameof(set))]
         public static implicit operator IReadOnlySet<T>?(HashSet<T>? set) => set is null ? null : new(set);
     }

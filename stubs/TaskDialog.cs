@@ -4,14 +4,11 @@ namespace System.Windows.Forms;
 
 public sealed class TaskDialogIcon
 {
-    private TaskDialogIcon(string name) => Name = name;
+    private TaskDialogIcon() { }
 
-    public string Name { get; }
-
-    public static TaskDialogIcon None { get; } = new("None");
-    public static TaskDialogIcon Information { get; } = new("Information");
-    public static TaskDialogIcon Warning { get; } = new("Warning");
-    public static TaskDialogIcon Error { get; } = new("Error");
+    public static TaskDialogIcon Information { get; } = new();
+    public static TaskDialogIcon Warning { get; } = new();
+    public static TaskDialogIcon Error { get; } = new();
 }
 
 public sealed class TaskDialogButton(string text)
@@ -19,7 +16,6 @@ public sealed class TaskDialogButton(string text)
     public string Text { get; set; } = text;
 
     public static TaskDialogButton OK => new("OK");
-    public static TaskDialogButton Cancel => new("Cancel");
 }
 
 public sealed class TaskDialogPage
