@@ -57,9 +57,7 @@ public static class SelfInstall
 
     public static void SetAppUserModelId(ProductInfo product)
     {
-        // Off Windows there is no shell32, and no taskbar that groups windows by this id.
-        try { ValnovikNative.SetCurrentProcessExplicitAppUserModelID(product.AppUserModelId); }
-        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+        ValnovikNative.SetCurrentProcessExplicitAppUserModelID(product.AppUserModelId);
     }
 
     private static void Install(ProductInfo product, AppPaths paths, string exe)

@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 namespace Valnovik.Common;
 
 /// <summary>
-/// The Windows calls the shared code makes. Under Mono, user32.dll is the stand-in in
-/// stubs/native/user32.c, and there is no shell32 at all.
+/// The Windows calls the shared code makes. Under Mono, user32.dll and shell32.dll are the
+/// stand-ins in stubs/native.
 /// </summary>
 public static class ValnovikNative
 {
