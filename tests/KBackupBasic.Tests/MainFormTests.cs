@@ -22,14 +22,17 @@ public sealed class MainFormTests : IDisposable
         var oneDrive = _platform.Folder("OneDrive", "Documents");
         _platform.Hints = () => [Path.GetDirectoryName(oneDrive)!];
         new Store(_platform).Save(new AppConfig { Pairs = [_pair], HasCompletedFirstRun = true });
+        new Store(_platform).Save([new SyncRun(DateTime.UtcNow, SyncTrigger.Manual) { PairNames = ["Documents"], Errors = ["Documents/a.txt: it was moved"] }]);
     }
 
     public void Dispose() => _platform.Dispose();
 
-    private (BackupModel Model, MainForm Form) Open()
+    // TrayApp switches the tab before it first shows the window, as the tray's "Last sync" item does.
+    private (BackupModel Model, MainForm Form) Open(MainTab? tab = null)
     {
         var model = new BackupModel(_platform, SynchronizationContext.Current);
         var form = new MainForm(model, _host);
+        if (tab is { } t) form.ShowTab(t);
         form.Show();
         Pump();
         return (model, form);
@@ -73,13 +76,13 @@ public sealed class MainFormTests : IDisposable
     [DialogsDisplayFact]
     public void ShowTabAndTheTabsFollowTheModel()
     {
-        var (model, form) = Open();
+        var (model, form) = Open(MainTab.Activity);
         using (form)
         {
             var tabs = Find<TabControl>(form, _ => true);
-            form.ShowTab(MainTab.Activity);
             Assert.Equal(MainTab.Activity, model.Tab);
             Assert.Equal("Activity", tabs.SelectedTab.Text);
+            Assert.True(form.Visible);
 
             tabs.SelectedIndex = (int)MainTab.Settings;
             Assert.Equal(MainTab.Settings, model.Tab);
