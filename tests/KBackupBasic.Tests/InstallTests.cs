@@ -1,138 +1,132 @@
 using System.Diagnostics;
+using System.Net;
+using Microsoft.Win32;
 using Valnovik.Common;
 
 namespace KBackupBasic.Tests;
 
-/// <summary>
-/// A stand-in launcher built beside a copy of KBackup.exe: Program.Main's own steps up to the
-/// single-instance claim, with a line in a file where the tray would start. It is named as the
-/// test assembly so it sees the program's internals.
-/// </summary>
-public sealed class InstallHarness : IDisposable
+// A downloaded KBackup.exe run through Mono by a user of its own: a temp HOME holds the install,
+// the settings, the log and Mono's registry.
+[Collection("Dialogs display")]
+public sealed class InstallTests : IDisposable
 {
-    private const string Source = """
-        using System; using System.IO; using System.Linq; using System.Reflection; using System.Windows.Forms; using Valnovik.Common;
-        namespace KBackupBasic {
-        static class Harness {
-            static int Main(string[] args) {
-                bool login = SignInStartup.IsLoginLaunch(args);
-                if (login) SelfInstall.SetAppUserModelId(Identity.Product);
-                else if (!SelfInstall.Run(Identity.Product, args)) {
-                    if (args.Contains("--uninstall"))
-                        typeof(LoginItem).Assembly.GetType("KBackupBasic.Program")
-                            .GetMethod("RemoveSignInEntryIfUninstalled", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                    return 0;
-                }
-                if (args.Contains("--set")) LoginItem.Set(true);
-                if (args.Contains("--unset")) LoginItem.Set(false);
-                var home = Environment.GetEnvironmentVariable("HOME");
-                File.WriteAllText(Path.Combine(home, "command"), LoginItem.CurrentCommand() ?? "");
-                File.AppendAllText(Path.Combine(home, "ran"), Application.ExecutablePath + " " + string.Join(" ", args) + "\n");
-                return 0;
-            }
-        }}
-        """;
+    private readonly string _home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kb-home-" + Guid.NewGuid().ToString("N"))).FullName;
+    private string Installed => Path.Combine(_home, ".local/share/Programs/KBackup/KBackup.exe");
+    private string Log => Path.Combine(_home, ".local/share/VALNOVIK/KBackup/KBackup.log");
+    private string Key(string name) => Path.Combine(_home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion", name, "values.xml");
 
-    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "kb-install-" + Guid.NewGuid().ToString("N"));
-    public string Exe => Path.Combine(Dir, "KBackupBasic.Tests.exe");
-
-    public InstallHarness()
+    public InstallTests()
     {
-        Directory.CreateDirectory(Dir);
-        File.Copy(typeof(SignInStartup).Assembly.Location, Path.Combine(Dir, "KBackup.exe"));
-        File.WriteAllText(Path.Combine(Dir, "Harness.cs"), Source);
-        using var mcs = Process.Start(new ProcessStartInfo("mcs",
-            $"-nologo -out:\"{Exe}\" -r:\"{Path.Combine(Dir, "KBackup.exe")}\" -r:System.Windows.Forms.dll \"{Path.Combine(Dir, "Harness.cs")}\"")
-            { UseShellExecute = false })!;
-        mcs.WaitForExit();
-        File.Delete(Path.Combine(Dir, "Harness.cs"));
-        Assert.True(File.Exists(Exe), "the launcher didn't build");
+        Directory.CreateDirectory(Path.Combine(_home, "OneDrive"));
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(SignInStartup).Assembly.Location)!))
+            File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(_home, "Downloads")).FullName, Path.GetFileName(file)));
     }
 
-    public void Dispose() => Directory.Delete(Dir, true);
-}
+    // The installed copy is a tray app that keeps running: whatever still runs from this home is ended.
+    public void Dispose()
+    {
+        foreach (var p in Running(_home))
+            try { p.Kill(); p.WaitForExit(5_000); }
+            catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        Directory.Delete(_home, true);
+    }
 
-public sealed class InstallTests(InstallHarness harness) : IClassFixture<InstallHarness>, IDisposable
-{
-    // Each test is a user of its own: a home folder that holds the install and Mono's registry.
-    private readonly string _home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kb-home-" + Guid.NewGuid().ToString("N"))).FullName;
-    private string InstallDir => Path.Combine(_home, ".local", "share", "Programs", "KBackup");
-    private string Installed => Path.Combine(InstallDir, "KBackupBasic.Tests.exe");
-    private string Registration => Path.Combine(_home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/valnovik.kbackup/values.xml");
-    private string RunList => Path.Combine(_home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
+    private static List<Process> Running(string path) => Process.GetProcesses().Where(p =>
+    {
+        try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(path); }
+        catch (IOException) { return false; }
+    }).ToList();
 
-    public void Dispose() => Directory.Delete(_home, true);
-
-    private int Launch(string file, string arguments)
+    private Process Start(string file, string arguments)
     {
         var start = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
         start.EnvironmentVariables["HOME"] = _home;
-        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "DISPLAY" }) start.EnvironmentVariables.Remove(name);
-        using var p = Process.Start(start)!;
-        Assert.True(p.WaitForExit(30_000));
-        return p.ExitCode;
+        start.EnvironmentVariables["OneDrive"] = Path.Combine(_home, "OneDrive");
+        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME" }) start.EnvironmentVariables.Remove(name);
+        return Process.Start(start)!;
     }
 
-    private int Mono(string exe, string arguments = "") => Launch(SelfInstall.Runtime!, $"\"{exe}\" {arguments}");
-
-    // The installed copy is started by the launched one, so its line is waited for.
-    private string[] RanLine(string expected)
+    private void Mono(string exe, string arguments = "")
     {
-        var ran = Path.Combine(_home, "ran");
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < 20_000)
-        {
-            var line = File.Exists(ran) ? File.ReadAllLines(ran).FirstOrDefault(l => l.StartsWith(expected)) : null;
-            if (line != null) return File.ReadAllLines(ran);
-            Thread.Sleep(100);
-        }
-        throw new Xunit.Sdk.XunitException($"no run of {expected}");
+        using var p = Start(SelfInstall.Runtime!, $"\"{exe}\" {arguments}");
+        Assert.True(p.WaitForExit(15_000), $"{exe} {arguments} didn't return");
+        Assert.Equal(0, p.ExitCode);
     }
 
-    [Fact]
-    public void FirstLaunchInstallsAndStartsTheInstalledCopy()
+    private static string Read(string file) => File.Exists(file) ? WebUtility.HtmlDecode(File.ReadAllText(file)) : "";
+
+    private static void WaitFor(string file, string text)
     {
-        Assert.Equal(0, Mono(harness.Exe));
-        var ran = RanLine(Installed + " ");
-        Assert.Single(ran);   // the launched copy handed over instead of running
-        Assert.True(File.Exists(Path.Combine(InstallDir, "KBackup.exe")));
-        var registration = File.ReadAllText(Registration);
-        Assert.Contains("1.4.1", registration);
-        Assert.Contains($"&quot;{Installed}&quot; --uninstall", registration);
+        for (var clock = Stopwatch.StartNew(); !Read(file).Contains(text); Thread.Sleep(100))
+            Assert.True(clock.ElapsedMilliseconds < 15_000, $"“{text}” never reached {file}");
     }
 
-    [Fact]
-    public void SignInLaunchGoesStraightToTheTray()
+    // The first launch, from the download; the installed copy's first run writes the sign-in entry.
+    private void Install()
     {
-        Mono(harness.Exe, "--set");
-        RanLine(Installed + " --set");
-        var command = File.ReadAllText(Path.Combine(_home, "command"));
-        Assert.Equal(0, Launch("/bin/sh", $"-c '{command}'"));
-        RanLine(Installed + " --login");
+        Mono(Path.Combine(_home, "Downloads", "KBackup.exe"));
+        WaitFor(Key("run"), SignInStartup.Command(Installed));
     }
 
-    [Fact]
-    public void StartAtSignInSwitchWritesAndRemovesTheEntry()
+    [DialogsDisplayFact]
+    public void FirstLaunchInstallsAndTheInstalledCopyRuns()
     {
-        Mono(harness.Exe, "--set");
-        RanLine(Installed + " --set");
-        Assert.True(SignInStartup.PointsTo(File.ReadAllText(Path.Combine(_home, "command")), Installed));
-        Mono(Installed, "--unset");
-        Assert.Equal("", File.ReadAllText(Path.Combine(_home, "command")));
-        Assert.DoesNotContain("VALNOVIK.KBackup", File.ReadAllText(RunList));
+        Install();
+        Assert.Single(Running(Installed));
+        // The launched copy handed over instead of running itself.
+        Assert.Single(Read(Log).Split('\n'), l => l.EndsWith("KBackup 1.4.1 started"));
+        Assert.Contains(SelfInstall.CommandLine(Installed, "--uninstall"), Read(Key("uninstall/valnovik.kbackup")));
+        Assert.Contains("\"HasCompletedFirstRun\": true", Read(Path.Combine(_home, ".config/VALNOVIK/KBackup/settings.json")));
     }
 
-    [Fact]
+    [DialogsDisplayFact]
+    public void SignInLaunchStartsInTheTray()
+    {
+        Install();
+        Running(Installed).ForEach(p => p.Kill());
+        using var shell = Start("/bin/sh", $"-c '{SignInStartup.Command(Installed)}'");
+        WaitFor(Log, "KBackup 1.4.1 started at sign-in");
+    }
+
+    [DialogsDisplayFact]
     public void UninstallRemovesTheInstallThenTheSignInEntry()
     {
-        Mono(harness.Exe, "--set");
-        RanLine(Installed + " --set");
-        Assert.Equal(0, Mono(Installed, "--uninstall"));
-        Assert.False(Directory.Exists(InstallDir));
-        Assert.False(File.Exists(Registration));
-        Assert.DoesNotContain("VALNOVIK.KBackup", File.ReadAllText(RunList));
+        Install();
+        Mono(Installed, "--uninstall");
+        Assert.False(Directory.Exists(Path.GetDirectoryName(Installed)));
+        Assert.False(File.Exists(Key("uninstall/valnovik.kbackup")));
+        Assert.DoesNotContain("VALNOVIK.KBackup", Read(Key("run")));
     }
 
+    // Settings' switch acts on this test run's own user, so the entry that user had is put back.
+    [DialogsDisplayFact]
+    public void StartAtSignInSwitchWritesAndRemovesTheEntry()
+    {
+        const string name = "VALNOVIK.KBackup", cv = @"Software\Microsoft\Windows\CurrentVersion\";
+        string[] keys = [cv + "Run", cv + @"Explorer\StartupApproved\Run"];
+        var saved = keys.Select(k => { using var key = Registry.CurrentUser.OpenSubKey(k); return key?.GetValue(name); }).ToArray();
+        using var platform = new ModelPlatform();
+        var model = new BackupModel(platform, SynchronizationContext.Current);
+        try
+        {
+            using var form = new MainForm(model, null!);
+            var box = Controls(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Start KBackup when you sign in"));
+            box.Checked = false;
+            box.Checked = true;
+            Assert.True(SignInStartup.PointsTo(LoginItem.CurrentCommand(), Application.ExecutablePath));
+            box.Checked = false;
+            Assert.Null(LoginItem.CurrentCommand());
+        }
+        finally
+        {
+            model.Stop();
+            for (int i = 0; i < keys.Length; i++)
+                using (var key = saved[i] is null ? Registry.CurrentUser.OpenSubKey(keys[i], true) : Registry.CurrentUser.CreateSubKey(keys[i]))
+                    if (saved[i] is { } value) key.SetValue(name, value); else key?.DeleteValue(name, false);
+        }
+    }
+
+    private static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 }
 
 public class InstallRuleTests
