@@ -9,14 +9,8 @@ public sealed partial class BackupModel
                BackupFolderOf(p) is { } backup && BackupFolderProblem(backup) is null;
     }
 
-    /// <summary>Matched by id, or by name where either has no id, as <see cref="PairsOn"/> does.</summary>
-    private bool IsOnDrive(FolderPair p, VolumeInfo v)
-    {
-        if (p.IsThisPc || v.Id == VolumeInfo.ThisPcId) return p.IsThisPc && v.Id == VolumeInfo.ThisPcId;
-        return p.VolumeId is null || v.Id is null
-            ? string.Equals(p.VolumeName, v.Name, StringComparison.OrdinalIgnoreCase)
-            : p.VolumeId == v.Id;
-    }
+    /// <summary>Matched by id, or by name where either has no id, as the pair's original is found.</summary>
+    private bool IsOnDrive(FolderPair p, VolumeInfo v) => Locations.ResolveOriginal(p, [v], _p).Volume == v;
 
     private PairRow MakeRow(FolderPair p, IReadOnlyList<VolumeInfo> volumes, string? root)
     {
@@ -38,7 +32,7 @@ public sealed partial class BackupModel
             lock (_gate) _extras.Recycled.Remove(item);
             Log.Write("Restored from the Recycle Bin: " + item.Path);
         }
-        Store.SaveExtras(_extras);
+        lock (_gate) Store.SaveExtras(_extras);
         RaiseChanged();
         return back;
     }

@@ -104,7 +104,7 @@ public sealed partial class BackupModel
 
     /// <summary>Dry runs don't fire <see cref="RunFinished"/>; this event reports them.</summary>
     public event Action<SyncRun>? PreviewReady;
-    private void RaisePreview(SyncRun run) => Post(() => PreviewReady?.Invoke(run));
+    private void RaisePreview(SyncRun run) => Post(() => { RaiseChanged(); PreviewReady?.Invoke(run); });
 
     private void Tick()
     {
@@ -670,15 +670,13 @@ public sealed partial class BackupModel
 
     public void ClearUpdate(string path)
     {
-        lock (_gate) _extras.Updates.RemoveAll(u => PathText.Same(u.Path, path));
-        Store.SaveExtras(_extras);
+        lock (_gate) { _extras.Updates.RemoveAll(u => PathText.Same(u.Path, path)); Store.SaveExtras(_extras); }
         RaiseChanged();
     }
 
     public void ClearUpdates()
     {
-        lock (_gate) _extras.Updates.Clear();
-        Store.SaveExtras(_extras);
+        lock (_gate) { _extras.Updates.Clear(); Store.SaveExtras(_extras); }
         RaiseChanged();
     }
 
@@ -770,7 +768,7 @@ public sealed partial class BackupModel
             }
             if (_extras.Updates.Count > 5000) _extras.Updates.RemoveRange(0, _extras.Updates.Count - 5000);
         }
-        Store.SaveExtras(_extras);
+        lock (_gate) Store.SaveExtras(_extras);
     }
 
     // ---- syncing -----------------------------------------------------------

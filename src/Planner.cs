@@ -88,7 +88,8 @@ public sealed class Planner(SyncRules rules, BackupPlatform platform, Cancellati
         foreach (var b in backups) inBackup[b.Name] = b;
         var names = originals.Select(o => o.Name).Concat(backups.Select(b => b.Name))
             .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase);
-        var inOriginal = originals.ToDictionary(o => o.Name, StringComparer.OrdinalIgnoreCase);
+        var inOriginal = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+        foreach (var o in originals) inOriginal[o.Name] = o;
         foreach (string name in names)
         {
             if (token.IsCancellationRequested) return;

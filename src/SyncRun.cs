@@ -51,8 +51,8 @@ public sealed class SyncRun
             if (Fatal is not null) return Fatal;
             var problems = Errors.Count == 0 ? "" : ", " + Fmt.Count(Errors.Count, "problem");
             if (Preview)
-                return PreviewLines.Count == 0 ? "Nothing to change" + problems
-                    : Fmt.Count(PreviewLines.Count, "change") + " to make" + problems;
+                return (Cancelled ? "Stopped: " : "") + (PreviewLines.Count == 0 ? "Nothing to change"
+                    : Fmt.Count(PreviewLines.Count, "change") + " to make") + problems;
             var parts = new List<string>();
             if (FilesCopied > 0) parts.Add($"{Fmt.Count(FilesCopied, "file")} copied ({Fmt.Bytes(BytesCopied)})");
             if (FilesRemoved > 0) parts.Add($"{Fmt.Count(FilesRemoved, "file")} moved to the Recycle Bin");

@@ -61,6 +61,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
         var run = new SyncRun(DateTime.UtcNow, trigger)
         {
             PairNames = [.. jobs.Select(j => j.Name)],
+            Preview = PreviewOnly,
         };
         try { Perform(run); }
         catch (Exception ex) when (ex is not OutOfMemoryException)

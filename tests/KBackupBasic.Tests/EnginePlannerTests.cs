@@ -99,6 +99,18 @@ public class EnginePlannerTests
     }
 
     [Fact]
+    public void NamesThatDifferOnlyInCaseDontStopThePlan()
+    {
+        using var s = new EngineSandbox();
+        s.Put(s.Original, "a.txt");
+        s.Put(s.Original, "A.txt");
+
+        var plan = s.Plan(Rules());
+        Assert.Empty(plan.Problems);
+        Assert.Single(plan.Copies);
+    }
+
+    [Fact]
     public void AnUnreadableFolderIsAProblemAndNothingUnderItIsRemoved()
     {
         using var s = new EngineSandbox();

@@ -39,6 +39,11 @@ public class EngineRunnerTests
         Assert.Equal(2, run.PreviewLines.Count); // the new folder and the new file
         Assert.Contains(run.PreviewLines, l => l.StartsWith("Pair/sub/b.txt  —  new"));
         Assert.Empty(Directory.GetFileSystemEntries(s.Backup));
+
+        // A stopped preview is still a preview, never a sync for the activity list.
+        var (stopped, _) = s.Sync(Rules(), preview: true, token: new CancellationToken(true));
+        Assert.True(stopped.Preview && stopped.Cancelled);
+        Assert.StartsWith("Stopped: ", stopped.Headline);
     }
 
     [Theory]

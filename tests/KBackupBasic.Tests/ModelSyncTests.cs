@@ -16,8 +16,12 @@ public class ModelSyncTests
 
         SyncRun? previewed = null;
         m.PreviewReady += r => previewed = r;
+        var idleAgain = false;
+        m.Changed += () => idleAgain = !m.Busy;
         var preview = await m.Preview();
         Assert.Same(preview, previewed);
+        // The window and the tray hear that the model is idle again.
+        Assert.True(idleAgain);
         Assert.Contains(preview!.PreviewLines, l => l.StartsWith("Documents/letter.txt"));
         Assert.False(File.Exists(Path.Combine(od, "Docs", "letter.txt")));
         Assert.Empty(m.History);
