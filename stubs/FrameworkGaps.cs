@@ -4,7 +4,6 @@
 // FileSystemInfo.LinkTarget. They are C# 14 extension members, so the callers stay as written.
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -29,23 +28,13 @@ namespace System
 {
     internal static class FrameworkGaps
     {
-        // FolderBrowserDialog on .NET Framework starts in SelectedPath and always shows its
-        // Description inside the dialog, so both are kept beside the dialog and applied there.
-        private static readonly ConditionalWeakTable<FolderBrowserDialog, StrongBox<bool>> _descriptionAsTitle = new();
-
         extension(FolderBrowserDialog dialog)
         {
-            public string InitialDirectory
-            {
-                get => dialog.SelectedPath;
-                set => dialog.SelectedPath = value;
-            }
+            // .NET Framework's dialog starts in SelectedPath.
+            public string InitialDirectory { set => dialog.SelectedPath = value; }
 
-            public bool UseDescriptionForTitle
-            {
-                get => _descriptionAsTitle.TryGetValue(dialog, out var box) && box.Value;
-                set => _descriptionAsTitle.GetOrCreateValue(dialog).Value = value;
-            }
+            // .NET Framework's dialog always shows its Description inside it, under its own title.
+            public bool UseDescriptionForTitle { set { } }
         }
 
         extension(ObjectDisposedException)
