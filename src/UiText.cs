@@ -75,8 +75,8 @@ public static class UiText
         var text = m.Busy
             ? (m.Progress is { Stage: SyncStage.Copying } p ? $"KBackup is syncing — {(int)(p.Fraction * 100)}%" : "KBackup is syncing")
             : (m.LastRun is { } run ? $"KBackup — last sync {Fmt.When(run.Finished)}: {run.Headline}" : "KBackup");
-        // 127 is the tray tooltip limit the clip keeps to.
-        return Clip(text, 127);
+        // 63 is the tray tooltip limit the clip keeps to.
+        return Clip(text, 63);
     }
 
     public static string Clip(string text, int max)
@@ -84,7 +84,7 @@ public static class UiText
         // NotifyIcon.Text must be one line and stay within its length limit.
         var s = text.Replace('\r', ' ').Replace('\n', ' ');
         // Keeps max - 1 characters plus the ellipsis, so the result is exactly max long; e.g. 200
-        // characters at 127 becomes 126 and "…".
+        // characters at 63 becomes 62 and "…".
         return s.Length > max ? s[..(max - 1)] + "…" : s;
     }
 

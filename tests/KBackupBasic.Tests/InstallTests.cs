@@ -88,6 +88,19 @@ public sealed class InstallTests : IDisposable
         WaitFor(Log, "KBackup 1.4.1 started at sign-in");
     }
 
+    // The tray tip names the newest run's headline, and NotifyIcon throws past 63 characters.
+    [DialogsDisplayFact]
+    public void StartsWithALongHeadlineInHistory()
+    {
+        new SettingsStore<List<SyncRun>>(Path.Combine(Path.GetDirectoryName(Log)!, "history.json"))
+            .Save([new SyncRun(DateTime.UtcNow, SyncTrigger.Manual) { Finished = DateTime.UtcNow, FilesCopied = 2, BytesCopied = 14, Errors = ["a", "b"] }]);
+        using var app = Start(SelfInstall.Runtime!, $"\"{Path.Combine(_home, "Downloads", "KBackup.exe")}\" --login");
+        WaitFor(Log, "KBackup 1.4.1 started at sign-in");
+        Thread.Sleep(2_000);
+        Assert.False(app.HasExited);
+        Assert.DoesNotContain("Unexpected problem", Read(Log));
+    }
+
     [DialogsDisplayFact]
     public void UninstallRemovesTheInstallThenTheSignInEntry()
     {
