@@ -760,9 +760,11 @@ public sealed partial class BackupModel
             if (_extras.Recycled.Count > 2000) _extras.Recycled.RemoveRange(0, _extras.Recycled.Count - 2000);
             if (stamps)
             {
+                // One pass over the inbox for the whole run; a pass for each changed file held the lock for minutes.
+                var changed = new HashSet<string>(run.Changes.Where(c => c.Kind != ChangeKind.Removed).Select(c => PathText.Full(c.Path)), StringComparer.OrdinalIgnoreCase);
+                _extras.Updates.RemoveAll(u => changed.Contains(PathText.Full(u.Path)));
                 foreach (var c in run.Changes.Where(c => c.Kind != ChangeKind.Removed))
                 {
-                    _extras.Updates.RemoveAll(u => PathText.Same(u.Path, c.Path));
                     _extras.Updates.Add(new(c.PairId ?? Guid.Empty, c.PairName, c.Path, c.RelPath, DateTime.UtcNow));
                 }
             }

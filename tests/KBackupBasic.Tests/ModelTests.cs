@@ -207,6 +207,19 @@ public class ModelTests
         Assert.Equal(outer, Locations.VolumeContaining(root, [outer], pf));
     }
 
+    // A full path is compared as it is; any other spelling goes through GetFullPath first.
+    [Theory]
+    [InlineData("a/b", "A/B", true)]
+    [InlineData("a/b", "a/bc", false)]
+    [InlineData("a//b", "a/b/", true)]
+    [InlineData("a/./b", "a/c/../b", true)]
+    public void PathsAreTheSameHoweverTheyAreWritten(string a, string b, bool same)
+    {
+        var root = Path.GetTempPath();
+        Assert.Equal(same, PathText.Same(root + a, root + b));
+        Assert.Equal(same, PathText.Same(Path.Combine(Environment.CurrentDirectory, a), b));
+    }
+
     [Theory]
     [InlineData("machine-a", false, false, false, 1)]
     [InlineData("machine-b", false, false, false, 0)]
