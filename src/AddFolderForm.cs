@@ -87,9 +87,10 @@ internal sealed class AddFolderForm : Form
         Ui.Add(page, Ui.Text("Google Drive, iCloud Drive, Dropbox, Box, a disk or a network drive.", scale: 0.95f, color: SystemColors.GrayText), gap);
         pickOther.Click += (_, _) => PickOther();
         // Ticking "another drive" with no folder yet opens the picker at once; cancelling it ticks
-        // OneDrive again, so the radio never rests on an empty choice.
-        _toOther.CheckedChanged += (_, _) => { if (_toOther.Checked && _otherRoot == null) PickOther(); Update_(); };
-        _toOneDrive.CheckedChanged += (_, _) => Update_();
+        // OneDrive again, so the radio never rests on an empty choice. The two sit in different
+        // rows, so each unticks the other.
+        _toOther.CheckedChanged += (_, _) => { if (_toOther.Checked) _toOneDrive.Checked = false; if (_toOther.Checked && _otherRoot == null) PickOther(); Update_(); };
+        _toOneDrive.CheckedChanged += (_, _) => { if (_toOneDrive.Checked) _toOther.Checked = false; Update_(); };
 
         Ui.Add(page, Ui.Text("3  Folder for the backup", FontStyle.Bold, 1.1f), sect);
         _newRow.Controls.Add(_prefix);

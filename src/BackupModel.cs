@@ -500,6 +500,7 @@ public sealed partial class BackupModel
             var p = c.Pairs.FirstOrDefault(p => p.Id == id);
             if (p is null) return;
             p.BackupRelPath = rel;
+            p.DestinationPath = null;
             p.Enabled = true;
         });
         return null;
@@ -557,6 +558,7 @@ public sealed partial class BackupModel
             return $"“{PathText.NameOf(original)}” can't be backed up from there. " +
                    "Pick a folder in your user folder (such as Documents) or on a drive.";
         if (OneDriveRoot is null) return "OneDrive wasn't found on this PC. Install and sign in to OneDrive, or choose its folder in Settings.";
+        if (PathText.Same(backup, OneDriveRoot)) return NotOneDriveMessage;
         var backupRel = OneDriveRelativePath(backup);
         var destination = backupRel is null ? PathText.Full(backup) : null; // anywhere else is a plain folder
         if (PathText.Overlaps(original, backup)) return OverlapMessage;

@@ -110,7 +110,7 @@ public static class UiText
         return string.Join(" · ", parts);
     }
 
-    public static string ChangeBadge(ChangeKind kind) => kind == ChangeKind.Added ? "NEW" : "UPDATED";
+    public static string ChangeBadge(ChangeKind kind) => kind == ChangeKind.Added ? "NEW" : kind == ChangeKind.Removed ? "REMOVED" : "UPDATED";
 
     public static string LeafOf(string rel) => PathText.LastPart(rel);
 

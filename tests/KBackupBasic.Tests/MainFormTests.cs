@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace KBackupBasic.Tests;
 
 /// <summary>The main window as TrayApp makes it, over a model whose folders are all in a temp folder.</summary>
@@ -22,7 +24,8 @@ public sealed class MainFormTests : IDisposable
         var oneDrive = _platform.Folder("OneDrive", "Documents");
         _platform.Hints = () => [Path.GetDirectoryName(oneDrive)!];
         new Store(_platform).Save(new AppConfig { Pairs = [_pair], HasCompletedFirstRun = true });
-        new Store(_platform).Save([new SyncRun(DateTime.UtcNow, SyncTrigger.Manual) { PairNames = ["Documents"], Errors = ["Documents/a.txt: it was moved"] }]);
+        new Store(_platform).Save([new SyncRun(DateTime.UtcNow, SyncTrigger.Manual) { PairNames = ["Documents"], Errors = ["Documents/a.txt: it was moved"],
+            Changes = [new() { PairName = "Documents", RelPath = "gone.txt", Kind = ChangeKind.Removed }] }]);
     }
 
     public void Dispose() => _platform.Dispose();
@@ -83,6 +86,7 @@ public sealed class MainFormTests : IDisposable
             Assert.Equal(MainTab.Activity, model.Tab);
             Assert.Equal("Activity", tabs.SelectedTab.Text);
             Assert.True(form.Visible);
+            Assert.Contains(All(form).OfType<Label>(), l => l.Text == "REMOVED  gone.txt");
 
             tabs.SelectedIndex = (int)MainTab.Settings;
             Assert.Equal(MainTab.Settings, model.Tab);
@@ -129,6 +133,30 @@ public sealed class MainFormTests : IDisposable
             Assert.False(Find<CheckBox>(form, c => c.AccessibleName == "Back up “Documents”").Checked);
             Assert.Contains(All(form).OfType<Label>(), l => l.Text == "0 of 1 folder selected");
         }
+        model.Stop();
+    }
+
+    // The two choices sit in different rows. The pickers are native dialogs, so their answers are
+    // put straight into the form's fields.
+    [DialogsDisplayFact]
+    public void AddAFolderGoesToOneDriveWhenItIsTickedAfterAnotherFolder()
+    {
+        var (model, form) = Open();
+        using (form)
+        using (var add = new AddFolderForm(model))
+        {
+            add.Show(form);
+            foreach (var (field, path) in new[] { ("_source", _platform.Folder("home", "Pictures")), ("_otherRoot", _platform.Folder("Cloud")) })
+                typeof(AddFolderForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(add, path);
+            Find<TextBox>(add, t => t.AccessibleName == "Folder name in OneDrive").Text = "Pictures";
+            var other = Find<RadioButton>(add, r => r.Text == "Another drive or folder");
+            other.Checked = true;
+            Find<RadioButton>(add, r => r.Text == "OneDrive").Checked = true;
+            Assert.False(other.Checked);
+            Find<Button>(add, b => b.Text == "Add folder").PerformClick();
+        }
+        var pair = model.Config.Pairs.Single(p => p.SourceRelPath == "Pictures");
+        Assert.Equal(("Pictures", null), (pair.BackupRelPath, pair.DestinationPath));
         model.Stop();
     }
 

@@ -47,6 +47,22 @@ public class ModelTests
     }
 
     [Fact]
+    public void OneDrivesTopFolderIsRefusedAndChangingTheBackupFolderMovesAPairIntoOneDrive()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        pf.Hints = () => [od];
+        var docs = pf.Folder("home", "Documents");
+        var m = new BackupModel(pf);
+        Assert.Equal(BackupModel.NotOneDriveMessage, m.AddPair(docs, od));
+        Assert.Empty(m.Config.Pairs);
+        Assert.Null(m.AddPair(docs, Path.Combine(pf.Folder("Cloud"), "Docs")));
+        var id = Assert.Single(m.Config.Pairs).Id;
+        Assert.Null(m.SetBackup(id, pf.Folder("OneDrive", "Docs")));
+        Assert.Equal(Path.Combine(od, "Docs"), m.BackupFolderOf(m.Pair(id)!));
+    }
+
+    [Fact]
     public void OneDriveIsFoundFromTheEnvironmentAndAChosenFolderWinsWhileItExists()
     {
         using var pf = new ModelPlatform();
