@@ -10,9 +10,6 @@ public static class IoProblems
 {
     // ERROR_DISK_FULL and ERROR_HANDLE_DISK_FULL; Mono reports ENOSPC as the latter.
     public static bool IsDiskFull(Exception ex) => ex is IOException && (ex.HResult & 0xFFFF) is 0x70 or 0x27;
-
-    // ERROR_SHARING_VIOLATION and ERROR_LOCK_VIOLATION: another program has the file open.
-    internal static bool IsInUse(Exception ex) => ex is IOException && (ex.HResult & 0xFFFF) is 0x20 or 0x21;
 }
 
 public static class Copier
@@ -73,9 +70,6 @@ public static class Copier
     {
         bool reading = stage == CopyStage.ReadOriginal;
         if (IoProblems.IsDiskFull(ex)) return "There isn't enough free space for its copy.";
-        if (IoProblems.IsInUse(ex))
-            return reading ? "Another program has it open, so it couldn't be read. Close it and sync again."
-                : "Another program has the old copy open, so it couldn't be replaced. Close it and sync again.";
         if (ex is UnauthorizedAccessException)
             return reading ? "Windows didn't allow KBackup to read it." : "Windows didn't allow KBackup to write its copy.";
         return stage switch

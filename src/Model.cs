@@ -89,13 +89,7 @@ public sealed class Store
     /// <summary>As tolerant as LoadExtras: a box that can't be written costs the sidecar, never the sync.</summary>
     public void SaveExtras(Extras extras)
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ExtrasFile)!);
-            var tmp = ExtrasFile + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(extras));
-            File.Move(tmp, ExtrasFile, overwrite: true);
-        }
+        try { new SettingsStore<Extras>(ExtrasFile).Save(extras); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
         {
             Log.Write($"Could not save {Path.GetFileName(ExtrasFile)}: {e.Message}");

@@ -11,29 +11,10 @@ public static class PathText
     /// <summary>The full path without a trailing separator, except for a root such as "C:\".</summary>
     public static string Full(string path)
     {
-        // GetFullPath costs too much for the millions of comparisons a large sync makes, so a path
-        // it would give back unchanged skips it.
-        var full = IsFull(path) ? path : Path.GetFullPath(path);
+        var full = Path.GetFullPath(path);
         var trimmed = full.TrimEnd(Separators);
         // A root keeps its separator: "C:\" and "/" stay as they are.
         return trimmed.Length == 0 || trimmed.EndsWith(':') ? full : trimmed;
-    }
-
-    /// <summary>"/a/b" here, "C:\a\b" on Windows, with no empty part, none ending in "." or " " (so no
-    /// "." or ".."), and no other separator.</summary>
-    private static bool IsFull(string path)
-    {
-        char sep = Path.DirectorySeparatorChar, alt = Path.AltDirectorySeparatorChar;
-        int start = sep == '/' ? 1 : 3;
-        if (path.Length <= start || path[start - 1] != sep || start == 3 && path[1] != ':') return false;
-        char last = sep;
-        for (int i = start; i < path.Length; i++)
-        {
-            char c = path[i];
-            if (c == sep ? last == sep || last is '.' or ' ' : c == alt) return false;
-            last = c;
-        }
-        return last is not ('.' or ' ') && last != sep;
     }
 
     public static bool Same(string a, string b) => string.Equals(Full(a), Full(b), StringComparison.OrdinalIgnoreCase);

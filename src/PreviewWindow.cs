@@ -12,9 +12,9 @@ namespace KBackupBasic
     {
         public PreviewWindow(BackupModel model, Color tone) : base("Preview changes", "")
         {
-            ClientSize = new Size(900, 560);
+            ClientSize = new Size(900, 760);
             // A minimum height of zero leaves the height unconstrained.
-            MinimumSize = new Size(600, 0);   // width resizable; height still takes its data
+            MinimumSize = new Size(900, 0);   // width resizable; height still takes its data
             List.Columns.Add("What the next sync would do", 860);
             List.ForeColor = tone;
 

@@ -8,7 +8,6 @@ public sealed class TaskDialogIcon
 
     public static TaskDialogIcon Information { get; } = new();
     public static TaskDialogIcon Warning { get; } = new();
-    public static TaskDialogIcon Error { get; } = new();
 }
 
 public sealed class TaskDialogButton(string text)

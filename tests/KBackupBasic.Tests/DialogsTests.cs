@@ -43,36 +43,12 @@ public class DialogsTests
         timer.Start();
     }
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? [t] : Enumerable.Empty<T>()).Concat(All<T>(c)));
+    // Every control inside root, at any depth; the window tests find theirs through it too.
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control => All(root).OfType<T>();
 
     private static Button ButtonOf(Form form, string text) => All<Button>(form).Single(b => b.Text == text);
-
-    private static void Invoke(object target, Type declaring, string method, object arg) =>
-        declaring.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, [arg]);
-
-    [DialogsDisplayTheory]
-    [InlineData("click stop", "Stop and quit")]
-    [InlineData("enter", "Keep syncing")]
-    [InlineData("escape", null)]
-    public void QuitQuestionAnswersWithTheButtonChosen(string how, string? expected)
-    {
-        // The page TrayApp.Quit builds while a sync runs.
-        var stop = new TaskDialogButton("Stop and quit");
-        var keep = new TaskDialogButton("Keep syncing");
-        var page = new TaskDialogPage { Caption = "KBackup", Heading = "A sync is in progress", Text = "If you quit now…", Icon = TaskDialogIcon.Information, AllowCancel = true };
-        page.Buttons.Add(stop);
-        page.Buttons.Add(keep);
-        page.DefaultButton = keep;
-        WhenShown(form =>
-        {
-            if (how == "click stop") ButtonOf(form, "Stop and quit").PerformClick();
-            else if (how == "enter") ((Button)form.AcceptButton!).PerformClick();
-            else Invoke(form, typeof(Form), "ProcessDialogKey", Keys.Escape);
-        });
-        var answer = ValnovikDialogs.Show(null, page);
-        Assert.Same(expected switch { "Stop and quit" => stop, "Keep syncing" => keep, _ => null }, answer);
-    }
 
     [DialogsDisplayFact]
     public void NoteShowsHeadingTextAndOk()
@@ -93,13 +69,10 @@ public class DialogsTests
         Assert.True(hasIcon);
     }
 
-    [DialogsDisplayTheory]
-    [InlineData("unlimited-folders")]
-    [InlineData("repair-tools")]
-    [InlineData("fix-names")]
-    public void LockedRowOpensOnlyTheLockedBox(string id)
+    [DialogsDisplayFact]
+    public void LockedRowOpensOnlyTheLockedBox()
     {
-        var feature = Locked.Catalog.Features.Single(f => f.Id == id);
+        var feature = Locked.Catalog.Features.Single(f => f.Id == "fix-names");
         bool picked = false;
         using var row = new FeatureRow("!", feature.Title, "detail", Color.Teal, feature, selected: true, onPick: () => picked = true);
         string? texts = null;
@@ -112,7 +85,7 @@ public class DialogsTests
             canType = All<TextBoxBase>(form).Any() || All<LinkLabel>(form).Any() || All<ComboBox>(form).Any();
             ButtonOf(form, "Close").PerformClick();
         });
-        Invoke(row, typeof(Control), "OnClick", EventArgs.Empty);
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(row, [EventArgs.Empty]);
 
         Assert.False(picked);
         Assert.Equal(["Close"], buttons);

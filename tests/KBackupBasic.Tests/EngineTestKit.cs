@@ -1,19 +1,12 @@
 namespace KBackupBasic.Tests;
 
-/// <summary>A platform for engine tests: one folder tree, a settable free space, and a Recycle
-/// Bin that deletes. Files named "cloud*" look online-only, "fakedir*" look like folders.</summary>
-internal sealed class EngineTestPlatform(string root) : BackupPlatform
+/// <summary>The model's test platform for engine tests: one folder tree, a settable free space, and a
+/// Recycle Bin that deletes. Files named "cloud*" look online-only, "fakedir*" look like folders.</summary>
+internal sealed class EngineTestPlatform : ModelPlatform
 {
     public long? Free { get; set; }
-    public override string HomeFolder => root;
-    public override StorePaths Paths { get; } = new(Path.Combine(root, "s.json"), Path.Combine(root, "h.json"), Path.Combine(root, "log.txt"), Path.Combine(root, "tmp"));
-    public override string MachineId => "test";
-    public override string MachineName => "Test";
-    public override IReadOnlyList<string> OneDriveHints() => [];
-    public override string DriveSignature() => "test";
-    public override IReadOnlyList<VolumeInfo> Volumes() => [];
     public override long? FreeBytes(string path) => Free;
-    public override string? VolumeRootOf(string path) => root;
+    public override string? VolumeRootOf(string path) => Dir;
 
     public override string? Recycle(string path, bool insideOneDrive)
     {
@@ -34,16 +27,14 @@ internal sealed class EngineSandbox : IDisposable
     public static readonly DateTime Old = new(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc);
     public static readonly DateTime New = Old.AddHours(5);
 
-    public string Root { get; } = Path.Combine(Path.GetTempPath(), "kb-engine-" + Guid.NewGuid().ToString("N"));
-    public string Original => Path.Combine(Root, "orig");
-    public string Backup => Path.Combine(Root, "backup");
-    public EngineTestPlatform Platform { get; }
+    public EngineTestPlatform Platform { get; } = new();
+    public string Original => Path.Combine(Platform.Dir, "orig");
+    public string Backup => Path.Combine(Platform.Dir, "backup");
 
     public EngineSandbox()
     {
         Directory.CreateDirectory(Original);
         Directory.CreateDirectory(Backup);
-        Platform = new(Root);
     }
 
     public static SyncRules Rules(SyncDirection d = SyncDirection.ToBackup, MirrorPolicy p = MirrorPolicy.AddOnly) =>
@@ -71,8 +62,5 @@ internal sealed class EngineSandbox : IDisposable
         return (runner.Run(), runner);
     }
 
-    public void Dispose()
-    {
-        try { Directory.Delete(Root, true); } catch (IOException) { }
-    }
+    public void Dispose() => Platform.Dispose();
 }

@@ -123,7 +123,7 @@ public sealed class InstallTests : IDisposable
         try
         {
             using var form = new MainForm(model, null!);
-            var box = Controls(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Start KBackup when you sign in"));
+            var box = DialogsTests.All(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("Start KBackup when you sign in"));
             box.Checked = false;
             box.Checked = true;
             Assert.True(SignInStartup.PointsTo(LoginItem.CurrentCommand(), Application.ExecutablePath));
@@ -138,8 +138,6 @@ public sealed class InstallTests : IDisposable
                     if (saved[i] is { } value) key.SetValue(name, value); else key?.DeleteValue(name, false);
         }
     }
-
-    private static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 }
 
 public class InstallRuleTests

@@ -1,4 +1,5 @@
 using System.Reflection;
+using static KBackupBasic.Tests.DialogsTests;
 
 namespace KBackupBasic.Tests;
 
@@ -21,8 +22,7 @@ public sealed class MainFormTests : IDisposable
     public MainFormTests()
     {
         Directory.CreateDirectory(Path.Combine(_platform.HomeFolder, "Documents", "Old"));
-        var oneDrive = _platform.Folder("OneDrive", "Documents");
-        _platform.Hints = () => [Path.GetDirectoryName(oneDrive)!];
+        _platform.Folder("OneDrive", "Documents");
         new Store(_platform).Save(new AppConfig { Pairs = [_pair], HasCompletedFirstRun = true });
         new Store(_platform).Save([new SyncRun(DateTime.UtcNow, SyncTrigger.Manual) { PairNames = ["Documents"], Errors = ["Documents/a.txt: it was moved"],
             Changes = [new() { PairName = "Documents", RelPath = "gone.txt", Kind = ChangeKind.Removed }] }]);
@@ -45,9 +45,6 @@ public sealed class MainFormTests : IDisposable
     {
         for (int i = 0; i < 5; i++) { Application.DoEvents(); Thread.Sleep(10); }
     }
-
-    private static IEnumerable<Control> All(Control root)
-        => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().First(match);
 

@@ -1,8 +1,9 @@
 namespace KBackupBasic.Tests;
 
-/// <summary>A platform over a temp folder: its own home, settings and log, and the drives a test
-/// connects - or, with Live set, the machine's own drives as WindowsPlatform sees them.</summary>
-internal sealed class ModelPlatform : BackupPlatform, IDisposable
+/// <summary>A platform over a temp folder: its own home, settings, log and OneDrive folder (once a
+/// test makes it), and the drives a test connects - or, with Live set, the machine's own drives as
+/// WindowsPlatform sees them.</summary>
+internal class ModelPlatform : BackupPlatform, IDisposable
 {
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "kb-model-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
@@ -11,6 +12,7 @@ internal sealed class ModelPlatform : BackupPlatform, IDisposable
         Directory.CreateDirectory(HomeFolder);
         Paths = new(Path.Combine(Dir, "roaming", "settings.json"), Path.Combine(Dir, "local", "history.json"),
             Path.Combine(Dir, "local", "KBackup.log"), Path.Combine(Dir, "local", "Temp"));
+        Hints = () => [Path.Combine(Dir, "OneDrive")];
     }
 
     public override string HomeFolder => Path.Combine(Dir, "home");
@@ -18,7 +20,7 @@ internal sealed class ModelPlatform : BackupPlatform, IDisposable
     public string Machine { get; set; } = "machine-a";
     public override string MachineId => Machine;
     public override string MachineName => "TEST-PC";
-    public Func<IReadOnlyList<string>> Hints { get; set; } = () => [];
+    public Func<IReadOnlyList<string>> Hints { get; set; }
     public override IReadOnlyList<string> OneDriveHints() => Hints();
 
     public List<VolumeInfo> Drives { get; } = [];

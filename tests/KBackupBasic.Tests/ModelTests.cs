@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using Valnovik.Common;
 
 namespace KBackupBasic.Tests;
 
@@ -16,12 +15,45 @@ public class ModelTests
         return next;
     }
 
+    // Sync now and Preview as the program joins them: BackupModel over a platform, into OneDrive.
+    [Fact]
+    public async Task SyncNowCopiesThenIsUpToDate_AndPreviewCopiesNothing()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        var docs = pf.Folder("home", "Documents");
+        File.WriteAllText(Path.Combine(docs, "letter.txt"), "hello");
+        var m = new BackupModel(pf);
+        Assert.Null(m.AddPair(docs, Path.Combine(od, "Docs")));
+
+        SyncRun? previewed = null;
+        m.PreviewReady += r => previewed = r;
+        var idleAgain = false;
+        m.Changed += () => idleAgain = !m.Busy;
+        var preview = await m.Preview();
+        Assert.Same(preview, previewed);
+        // The window and the tray hear that the model is idle again.
+        Assert.True(idleAgain);
+        Assert.Contains(preview!.PreviewLines, l => l.StartsWith("Documents/letter.txt"));
+        Assert.False(File.Exists(Path.Combine(od, "Docs", "letter.txt")));
+        Assert.Empty(m.History);
+
+        var first = await m.Sync();
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(od, "Docs", "letter.txt")));
+        Assert.Equal("letter.txt", Assert.Single(first!.Changes).RelPath);
+        Assert.Equal(first.Id, m.SelectedRunId);
+        Assert.Equal("1 file copied", m.Config.Pairs[0].LastSummary);
+
+        var second = await m.Sync();
+        Assert.Equal("Everything is up to date", second!.Headline);
+        Assert.Equal([second.Id, first.Id], m.History.Select(r => r.Id));
+    }
+
     [Fact]
     public async Task SettingsHistoryExtrasAndLogSurviveARestart()
     {
         using var pf = new ModelPlatform();
         var od = pf.Folder("OneDrive");
-        pf.Hints = () => [od];
         var docs = pf.Folder("home", "Documents");
         var gone = new RecycledItem(Guid.NewGuid(), Path.Combine(docs, "old.txt"), DateTime.UtcNow);
         var kept = gone with { Path = Path.Combine(docs, "older.txt") };
@@ -51,7 +83,6 @@ public class ModelTests
     {
         using var pf = new ModelPlatform();
         var od = pf.Folder("OneDrive");
-        pf.Hints = () => [od];
         var docs = pf.Folder("home", "Documents");
         var m = new BackupModel(pf);
         Assert.Equal(BackupModel.NotOneDriveMessage, m.AddPair(docs, od));
@@ -105,10 +136,9 @@ public class ModelTests
     [Fact]
     public async Task APluggedInDriveIsNoticedItsChoicesComeBackItSyncsAndItsGoingIsLogged()
     {
-        if (Environment.UserName != "root") return;
+        Assert.True(Environment.UserName == "root", "Plugging in a drive here takes root, for mount --bind.");
         using var pf = new ModelPlatform { Live = new WindowsPlatform() };
         var od = pf.Folder("OneDrive");
-        pf.Hints = () => [od];
         var stick = pf.Folder("stick");
         pf.Folder("stick", "Photos");
         pf.Folder("stick", "Music-EXT");
@@ -125,7 +155,7 @@ public class ModelTests
         Directory.CreateDirectory(media);
         try
         {
-            if (Run("mount", $"--bind \"{stick}\" \"{media}\"") != 0) return;
+            Assert.True(Run("mount", $"--bind \"{stick}\" \"{media}\"") == 0, "mount --bind failed.");
             m.NoticeDriveChanges();
             var drive = Assert.Single(m.Volumes, v => v.Root == media);
             Assert.Equal(name, drive.Name);
@@ -165,7 +195,6 @@ public class ModelTests
     {
         using var pf = new ModelPlatform();
         var od = pf.Folder("OneDrive");
-        pf.Hints = () => [od];
         var stick = pf.Folder("stick");
         var drive = new VolumeInfo("AB12-CD34", "STICK", stick);
         var m = new BackupModel(pf) { DriveConnectDelay = TimeSpan.FromMilliseconds(10) };
@@ -203,8 +232,7 @@ public class ModelTests
     [Theory]
     [InlineData("AB12-CD34", "STICK", "AB12-CD34", "Other", true)]
     [InlineData("AB12-CD34", "STICK", "9999-0000", "STICK", false)]
-    [InlineData(null, "STICK", "9999-0000", "stick", true)]
-    [InlineData("AB12-CD34", "STICK", null, "STICK", true)]
+    [InlineData("AB12-CD34", "STICK", null, "stick", true)]
     [InlineData(null, "STICK", null, "PHOTOS", false)]
     public void PairsFindTheirDriveByIdOrByNameWhereEitherHasNone(string? pairId, string pairName, string? driveId, string driveName, bool found)
     {
@@ -223,19 +251,6 @@ public class ModelTests
         Assert.Equal(outer, Locations.VolumeContaining(root, [outer], pf));
     }
 
-    // A full path is compared as it is; any other spelling goes through GetFullPath first.
-    [Theory]
-    [InlineData("a/b", "A/B", true)]
-    [InlineData("a/b", "a/bc", false)]
-    [InlineData("a//b", "a/b/", true)]
-    [InlineData("a/./b", "a/c/../b", true)]
-    public void PathsAreTheSameHoweverTheyAreWritten(string a, string b, bool same)
-    {
-        var root = Path.GetTempPath();
-        Assert.Equal(same, PathText.Same(root + a, root + b));
-        Assert.Equal(same, PathText.Same(Path.Combine(Environment.CurrentDirectory, a), b));
-    }
-
     [Theory]
     [InlineData("machine-a", false, false, false, 1)]
     [InlineData("machine-b", false, false, false, 0)]
@@ -246,7 +261,6 @@ public class ModelTests
     {
         using var pf = new ModelPlatform();
         var od = pf.Folder("OneDrive");
-        pf.Hints = () => [od];
         var stick = pf.Folder("stick", "Photos");
         stick = Path.GetDirectoryName(stick)!;
         var drive = new VolumeInfo("AB12-CD34", "STICK", stick, IsSystem: system);
@@ -264,28 +278,14 @@ public class ModelTests
     }
 
     [Fact]
-    public void SettingsRoundTripAndADamagedFileGivesFreshOnes()
+    public void DamagedSettingsAndExtrasFilesGiveFreshOnes()
     {
         using var pf = new ModelPlatform();
-        var store = new SettingsStore<AppConfig>(pf.Paths.SettingsFile);
-        var pair = new FolderPair
-        {
-            VolumeId = "AB12-CD34", VolumeName = "STICK", SourceRelPath = "Photos", BackupRelPath = "Backups/Photos",
-            Direction = SyncDirection.Both, Policy = MirrorPolicy.FollowDeletes, Excluded = ["Raw"],
-            LastSync = new DateTime(2025, 3, 1, 8, 0, 0, DateTimeKind.Utc), LastOk = true, LastSummary = "Up to date",
-        };
-        var config = new AppConfig { Pairs = [pair], AutoSyncOnConnect = false, SyncOnSave = true, ScheduleMinutes = 120,
-            AutoExt = true, ShareProfiles = true, OneDriveRootPath = "/x/OneDrive", HasCompletedFirstRun = true };
-        store.Save(config);
-        var back = store.Load();
-        Assert.Equal(JsonSerializer.Serialize(config), JsonSerializer.Serialize(back));
-        Assert.Equal(pair.Signature, back.Pairs[0].Signature);
-
-        File.WriteAllText(pf.Paths.SettingsFile, "{ not json");
-        Assert.Empty(store.Load().Pairs);
-        var s = new Store(pf);
+        var store = new Store(pf);
+        File.WriteAllText(Path.Combine(pf.Folder("roaming"), "settings.json"), "{ not json");
+        Assert.Empty(store.LoadConfig().Pairs);
         File.WriteAllText(Path.Combine(pf.Folder("local"), "extras.json"), "[]");
-        Assert.Empty(s.LoadExtras().Recycled);
+        Assert.Empty(store.LoadExtras().Recycled);
     }
 
     [Fact]

@@ -49,7 +49,6 @@ public static class ValnovikDialogs
     {
         if (icon == TaskDialogIcon.Information) return SystemIcons.Information.ToBitmap();
         if (icon == TaskDialogIcon.Warning) return SystemIcons.Warning.ToBitmap();
-        if (icon == TaskDialogIcon.Error) return SystemIcons.Error.ToBitmap();
         return null;
     }
 }
