@@ -22,8 +22,10 @@ namespace KBackupBasic
             // refresh.
             void showView(SyncRun run)
             {
+                List.BeginUpdate();
                 List.Items.Clear();
                 foreach (var line in run?.PreviewLines ?? []) List.Items.Add(line);
+                List.EndUpdate();
                 Note.Text = run is null ? "No preview yet."
                     : string.Join("\n", new[] { run.Headline }.Concat(run.Notes).Concat(run.Errors));
             }

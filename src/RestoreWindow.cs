@@ -49,8 +49,10 @@ internal sealed class RestoreWindow : ListWindow
         List.Columns.Add("Item", 520);
         List.Columns.Add("Moved", 200);
         var items = model.Recycled;
+        List.BeginUpdate();
         foreach (var item in items)
             List.Items.Add(new ListViewItem([item.Path, Fmt.When(item.WhenUtc)]) { Tag = item });
+        List.EndUpdate();
         // Added first, so with right-to-left flow Close sits at the far right and "Restore ticked"
         // to its left.
         AddButton("Close", Close);

@@ -17,8 +17,10 @@ internal sealed class UpdatesWindow : ListWindow
         List.Columns.Add("Folder", 160);
         List.Columns.Add("When", 160);
         // Sorted here once; items removed later keep the newest-first order.
+        List.BeginUpdate();
         foreach (var u in model.Updates.OrderByDescending(u => u.WhenUtc))
             List.Items.Add(new ListViewItem(new[] { u.RelPath, u.PairName, Fmt.When(u.WhenUtc) }) { Tag = u });
+        List.EndUpdate();
 
         List.DoubleClick += (_, _) =>
         {
