@@ -201,8 +201,10 @@ internal sealed class AddFolderForm : Form
     {
         // The prefix shows the chosen root's folder name only while that root is actually in use.
         _prefix.Text = _toOther.Checked && _otherRoot != null ? $"{PathText.NameOf(_otherRoot)} ›" : "OneDrive ›";
-        // "Choose existing" only applies to OneDrive, so it is hidden for another root.
+        // "Choose existing" only applies to OneDrive, so it is hidden for another root, and a folder
+        // picked with it gives way to the name row.
         _chooseExisting.Visible = !_toOther.Checked;
+        if (_toOther.Checked && _chosen != null) { _chosen = null; _chosenLabel.Parent!.Visible = false; _newRow.Visible = true; }
         var dest = Destination();
         _add.Enabled = _source != null && dest != null;
         if (_source == null || dest == null)

@@ -119,7 +119,8 @@ public sealed partial class BackupModel
             due = _changedAt.Where(kv => now - kv.Value >= SaveDelay).Select(kv => kv.Key).ToList();
             foreach (var id in due) _changedAt.Remove(id);
         }
-        if (due.Count > 0 && !Busy) Sync(due, SyncTrigger.FileChanged);
+        // While another sync runs, Sync keeps these for when it finishes.
+        if (due.Count > 0) Sync(due, SyncTrigger.FileChanged);
         if (config.ScheduleMinutes > 0 && now - _lastScheduled >= TimeSpan.FromMinutes(config.ScheduleMinutes))
         {
             _lastScheduled = now;
@@ -801,6 +802,9 @@ public sealed partial class BackupModel
             {
                 LastPreview = run;
                 RaisePreview(run);
+                // An automatic sync asked for during the dry run goes ahead now.
+                if (_pendingAuto is { } waiting) Later(PendingDelay, () => Sync(waiting.Ids, waiting.Why));
+                _pendingAuto = null;
                 return;
             }
             _history.Insert(0, run);
@@ -967,8 +971,11 @@ public sealed partial class BackupModel
         {
             if (Busy)
             {
-                // An automatic sync waits for this one to finish; a manual one is dropped.
-                if (trigger != SyncTrigger.Manual) _pendingAuto = (pairIds?.ToList(), trigger);
+                // An automatic sync waits for this one to finish, joined with any that is waiting
+                // already (null meaning every pair); a manual one is dropped.
+                if (trigger != SyncTrigger.Manual)
+                    _pendingAuto = (_pendingAuto is not { } waiting ? pairIds?.ToList()
+                        : waiting.Ids is null || pairIds is null ? null : waiting.Ids.Union(pairIds).ToList(), trigger);
                 return Task.FromResult<SyncRun?>(null);
             }
         }

@@ -101,10 +101,10 @@ internal sealed class WindowsPlatform : BackupPlatform
                 string? dir = bin.GetDetailsOf(item, 1) as string;
                 string? name = item.Name as string;
                 if (dir == null || name == null) continue;
-                // Two matches are tried: the entry's own display name, and the file name taken
-                // from the path asked for, for entries whose display name differs from it.
+                // Two matches are tried: the entry's own display name, and the same name without
+                // its extension, which Explorer hides for known file types.
                 if (!string.Equals(Path.Join(dir, name), original, StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(Path.Join(dir, Path.GetFileName(original)), original, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(Path.Join(dir, name), Path.Join(Path.GetDirectoryName(original), Path.GetFileNameWithoutExtension(original)), StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // Explorer's own Restore entry where its name matches; otherwise the verb by its canonical name.

@@ -122,6 +122,8 @@ sealed class FeatureRow : Card
     }
 
     private void Open() { if (_locked is not null) ValnovikDialogs.ShowLocked(FindForm(), Locked.Catalog, _locked.Id); }
+    // Enter on a row is the row's own, so a dialog's accept button doesn't take it first.
+    protected override bool IsInputKey(Keys keyData) => keyData == Keys.Enter || base.IsInputKey(keyData);
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
@@ -260,8 +262,9 @@ sealed class DirectionForm : Form
         Controls.Add(_scroll);
         Controls.Add(buttons);
         CancelButton = close;
-        // Close is both the Enter and the Escape button. Either key dismisses the dialog with
-        // Cancel, since every pick has already been saved when it was clicked.
+        // Close is both the Enter and the Escape button, except that Enter on a row picks it.
+        // Either key dismisses the dialog with Cancel, since every pick has already been saved
+        // when it was clicked.
         AcceptButton = close;
         Build();
     }

@@ -83,6 +83,7 @@ internal static class Program
 
     private static void Report(Exception ex)
     {
+        var shown = false;
         try
         {
             var paths = AppPaths.ForCurrentUser(Identity.Product);
@@ -91,7 +92,7 @@ internal static class Program
             // One question at a time; a burst of exceptions must not stack dialogs.
             if (_reporting || DateTime.UtcNow - _lastReport < TimeSpan.FromMinutes(1))
                 return;
-            _reporting = true;
+            _reporting = shown = true;
             _lastReport = DateTime.UtcNow;
             ValnovikDialogs.Note(null, Identity.Product, "Something went wrong",
                 $"{Identity.Product} hit an unexpected problem, but your files are safe " +
@@ -106,7 +107,7 @@ internal static class Program
         }
         finally
         {
-            _reporting = false;
+            if (shown) _reporting = false;
         }
     }
 

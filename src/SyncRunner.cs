@@ -421,16 +421,18 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
         // Needs, grouped by the drive holding each destination side.
         var need = new Dictionary<string, (string Root, long Bytes)>(StringComparer.OrdinalIgnoreCase);
         foreach (var (job, plan) in plans)
+        foreach (var copies in plan.Copies.GroupBy(c => c.Towards))
         {
             if (plan.Copies.Count == 0) continue;
             // Only added files are counted whole; updates are covered by the largest file, which
             // is the most a single in-flight copy needs alongside its old version. Example: adds
             // of 1 GB and 2 GB plus a 5 GB largest need 8 GB, plus the 300 MB margin.
-            long additions = plan.Copies.Where(c => c.Kind == ChangeKind.Added).Sum(c => c.Size);
-            long largest = plan.Copies.Max(c => c.Size);
-            string? drive = platform.VolumeRootOf(job.Backup);
+            long additions = copies.Where(c => c.Kind == ChangeKind.Added).Sum(c => c.Size);
+            long largest = copies.Max(c => c.Size);
+            string side = copies.Key == Side.Backup ? job.Backup : job.Original;
+            string? drive = platform.VolumeRootOf(side);
             if (drive is not null)
-                need[drive] = need.TryGetValue(drive, out var n) ? (n.Root, n.Bytes + additions + largest) : (job.Backup, additions + largest);
+                need[drive] = need.TryGetValue(drive, out var n) ? (n.Root, n.Bytes + additions + largest) : (side, additions + largest);
         }
         foreach (var (drive, (root, bytes)) in need)
         {

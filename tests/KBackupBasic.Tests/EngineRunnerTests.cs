@@ -156,6 +156,14 @@ public class EngineRunnerTests
         Assert.False(run.Ok);
         Assert.False(s.Has(s.Backup, "a.txt"));
         Assert.True(File.Exists(temp));
+
+        // What a two-way pair brings back to your folder needs room on that folder's drive.
+        using var both = new EngineSandbox();
+        both.Put(both.Backup, "b.txt");
+        both.Platform.OriginalFree = SyncRunner.SpaceMargin;
+        var (back, _) = both.Sync(Rules(SyncDirection.Both));
+        Assert.StartsWith("Not enough free space on", back.Fatal);
+        Assert.False(both.Has(both.Original, "b.txt"));
     }
 
     [Fact]

@@ -5,8 +5,11 @@ namespace KBackupBasic.Tests;
 internal sealed class EngineTestPlatform : ModelPlatform
 {
     public long? Free { get; set; }
-    public override long? FreeBytes(string path) => Free;
-    public override string? VolumeRootOf(string path) => Dir;
+    // Set, the sandbox's original folder is a drive of its own with this much free space.
+    public long? OriginalFree { get; set; }
+    private bool OnOriginalDrive(string path) => OriginalFree is not null && PathText.IsInsideOrSame(path, Path.Combine(Dir, "orig"));
+    public override long? FreeBytes(string path) => OnOriginalDrive(path) ? OriginalFree : Free;
+    public override string? VolumeRootOf(string path) => OnOriginalDrive(path) ? Path.Combine(Dir, "orig") : Dir;
 
     public override string? Recycle(string path, bool insideOneDrive)
     {

@@ -33,6 +33,10 @@ internal class ModelPlatform : BackupPlatform, IDisposable
     public override string DriveSignature() => Live?.DriveSignature() ?? string.Join("|", Drives.Select(d => d.Root));
     public override bool RestoreFromRecycleBin(string originalPath) => InRecycleBin.Remove(originalPath);
 
+    // Called as a sync looks at each file, so a test can hold a run part-way.
+    public Action? Looking { get; set; }
+    public override FileAttributes ExtraAttributes(string path) { Looking?.Invoke(); return 0; }
+
     public string Folder(params string[] parts)
     {
         var path = Path.Combine(new[] { Dir }.Concat(parts).ToArray());

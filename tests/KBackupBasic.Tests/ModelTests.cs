@@ -229,6 +229,49 @@ public class ModelTests
         m.Stop();
     }
 
+    // A save that comes due and drives plugged in while a preview runs are all synced once it ends.
+    [Fact]
+    public async Task AutomaticSyncsAskedForDuringAPreviewAllRunOnceItEnds()
+    {
+        using var pf = new ModelPlatform();
+        var od = pf.Folder("OneDrive");
+        var docs = pf.Folder("home", "Documents");
+        VolumeInfo[] sticks = [new("AB12-CD34", "ONE", pf.Folder("one")), new("EF56-7890", "TWO", pf.Folder("two"))];
+        var m = new BackupModel(pf) { DriveConnectDelay = TimeSpan.Zero, PendingDelay = TimeSpan.Zero, SaveDelay = TimeSpan.Zero };
+        m.SetSyncOnSave(true);
+        m.Start(syncIfConnected: false);
+        var started = Stopwatch.StartNew();
+        pf.Drives.AddRange(sticks);
+        m.NoticeDriveChanges();
+        Assert.Null(m.AddPair(docs, Path.Combine(od, "Docs")));
+        foreach (var stick in sticks)
+        {
+            var photos = Directory.CreateDirectory(Path.Combine(stick.Root, "Photos")).FullName;
+            File.WriteAllText(Path.Combine(photos, "p.txt"), stick.Name);
+            Assert.Null(m.AddPair(photos, Path.Combine(od, stick.Name)));
+        }
+        pf.Drives.Clear();
+        m.NoticeDriveChanges();
+
+        // The first tick, at five seconds, starts watching; the next, at ten, finds the save due.
+        await Task.Delay(TimeSpan.FromSeconds(7) - started.Elapsed);
+        File.WriteAllText(Path.Combine(docs, "letter.txt"), "saved");
+        await Task.Delay(500);
+        using var hold = new ManualResetEventSlim();
+        pf.Looking = () => hold.Wait();
+        var preview = m.Preview();
+        pf.Drives.AddRange(sticks);
+        m.NoticeDriveChanges();
+        await Task.Delay(TimeSpan.FromSeconds(12.5) - started.Elapsed);
+        hold.Set();
+        Assert.NotNull(await preview);
+
+        string[] copies = [Path.Combine(od, "Docs", "letter.txt"), Path.Combine(od, "ONE", "p.txt"), Path.Combine(od, "TWO", "p.txt")];
+        for (var i = 0; i < 150 && !copies.All(File.Exists); i++) await Task.Delay(100);
+        Assert.All(copies, c => Assert.True(File.Exists(c), c));
+        m.Stop();
+    }
+
     [Theory]
     [InlineData("AB12-CD34", "STICK", "AB12-CD34", "Other", true)]
     [InlineData("AB12-CD34", "STICK", "9999-0000", "STICK", false)]
