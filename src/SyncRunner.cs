@@ -423,7 +423,6 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
         foreach (var (job, plan) in plans)
         foreach (var copies in plan.Copies.GroupBy(c => c.Towards))
         {
-            if (plan.Copies.Count == 0) continue;
             // Only added files are counted whole; updates are covered by the largest file, which
             // is the most a single in-flight copy needs alongside its old version. Example: adds
             // of 1 GB and 2 GB plus a 5 GB largest need 8 GB, plus the 300 MB margin.
