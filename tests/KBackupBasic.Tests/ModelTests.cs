@@ -263,11 +263,12 @@ public class ModelTests
         pf.Drives.AddRange(sticks);
         m.NoticeDriveChanges();
         await Task.Delay(TimeSpan.FromSeconds(12.5) - started.Elapsed);
+        var synced = NextRun(m);
         hold.Set();
         Assert.NotNull(await preview);
 
+        Assert.NotNull(await Within(synced.Task));
         string[] copies = [Path.Combine(od, "Docs", "letter.txt"), Path.Combine(od, "ONE", "p.txt"), Path.Combine(od, "TWO", "p.txt")];
-        for (var i = 0; i < 150 && !copies.All(File.Exists); i++) await Task.Delay(100);
         Assert.All(copies, c => Assert.True(File.Exists(c), c));
         m.Stop();
     }
