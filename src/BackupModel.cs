@@ -533,7 +533,7 @@ public sealed partial class BackupModel
     {
         if (Locations.VolumeContaining(original, Volumes, _p) is not { } v) return null;
         if (PathText.Relative(original, v.Root) is not { } rel) return null;
-        if (rel.Length == 0 && (v.Id == "this-pc-home" || v.IsSystem)) return null;
+        if (rel.Length == 0 && (v.Id == VolumeInfo.ThisPcId || v.IsSystem)) return null;
         return (v, rel);
     }
 
@@ -565,12 +565,12 @@ public sealed partial class BackupModel
         if (PathText.Overlaps(original, backup)) return OverlapMessage;
         if (BackupFolderProblem(backup) is { } problem) return problem;
 
-        if (Config.Pairs.Any(p => p.VolumeKey == VolumeKeyOf(vol) &&
+        if (Config.Pairs.Any(p => p.VolumeKey == vol.Key &&
                                   string.Equals(p.SourceRelPath, rel, StringComparison.OrdinalIgnoreCase)))
         {
             UpdateConfig(c =>
             {
-                var p = c.Pairs.First(p => p.VolumeKey == VolumeKeyOf(vol) &&
+                var p = c.Pairs.First(p => p.VolumeKey == vol.Key &&
                                            string.Equals(p.SourceRelPath, rel, StringComparison.OrdinalIgnoreCase));
                 p.BackupRelPath = backupRel ?? "";
                 p.DestinationPath = destination;
@@ -746,11 +746,6 @@ public sealed partial class BackupModel
             Log.Write($"Auto-EXT: {added} folder(s) on {v.DisplayName}");
         }
         return added;
-    }
-
-    private static string VolumeKeyOf(VolumeInfo v)
-    {
-        return v.Id ?? "name:" + v.Name;
     }
 
     private void KeepExtras(SyncRunner runner, SyncRun run)
@@ -1060,7 +1055,7 @@ public sealed partial class BackupModel
 
     private static bool ProfileAllowed(VolumeInfo v)
     {
-        return !v.IsSystem && v.Id != "this-pc-home";
+        return !v.IsSystem && v.Id != VolumeInfo.ThisPcId;
     }
 
     /// <summary>The pairs whose original is on the drive: matched by id, or by name where

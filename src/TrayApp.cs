@@ -402,7 +402,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
             menu.Items.Add(new ToolStripSeparator());
             var eject = new ToolStripMenuItem("Eject with safety check");
             // System volumes and the this-pc-home entry are never offered for ejecting.
-            foreach (var v in _model.Volumes.Where(v => !v.IsSystem && v.Id != "this-pc-home"))
+            foreach (var v in _model.Volumes.Where(v => !v.IsSystem && v.Id != VolumeInfo.ThisPcId))
             {
                 // Each handler captures its own drive.
                 var drive = v;
