@@ -23,14 +23,14 @@ public sealed partial class BackupModel
     public const string LimitMessage = "";
 
     private readonly BackupPlatform _p;
-    private readonly System.Threading.SynchronizationContext? _ui;
+    private readonly SynchronizationContext? _ui;
     private readonly object _gate = new();
 
     private AppConfig _config;
     private List<SyncRun> _history;
     private IReadOnlyList<VolumeInfo> _volumes = Array.Empty<VolumeInfo>();
     private IReadOnlyList<string> _roots = Array.Empty<string>();
-    private System.Threading.CancellationTokenSource? _cts;
+    private CancellationTokenSource? _cts;
     private (List<Guid>? Ids, SyncTrigger Why)? _pendingAuto;
     private bool _stopped;
     private string? _banner, _message;
@@ -45,7 +45,7 @@ public sealed partial class BackupModel
 
     // Profile writes happen off the UI thread. Chaining them keeps the final write the
     // one that's wanted.
-    private System.Threading.Tasks.Task _profileChain = System.Threading.Tasks.Task.CompletedTask;
+    private Task _profileChain = Task.CompletedTask;
 
     // The drives that were connected when KBackup last looked.
     private HashSet<string> _knownVolumes = new(StringComparer.Ordinal);
@@ -82,7 +82,7 @@ public sealed partial class BackupModel
     // The last time a change was seen, for SyncOnSave.
     private readonly Dictionary<Guid, DateTime> _changedAt = [];
 
-    public BackupModel(BackupPlatform platform, System.Threading.SynchronizationContext? ui = null)
+    public BackupModel(BackupPlatform platform, SynchronizationContext? ui = null)
     {
         _p = platform;
         _ui = ui;
@@ -1077,7 +1077,7 @@ public sealed partial class BackupModel
     {
         if (_holdProfileWrites || _stopped) return;
         var snapshot = Volumes.Where(ProfileAllowed)
-            .Select(v => (Root: v.Root, Pairs: (IReadOnlyList<ProfilePair>)PairsOn(v)
+            .Select(v => (Root: v.Root, Pairs: PairsOn(v)
                 .Select(p => new ProfilePair(p.SourceRelPath, p.BackupRelPath, p.Enabled, p.Direction, p.Policy, p.DestinationPath))
                 .ToList()))
             .ToList();

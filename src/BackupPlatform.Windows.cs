@@ -122,7 +122,7 @@ internal sealed class WindowsPlatform : BackupPlatform
                 return true;
             }
         }
-        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or ArgumentException) { }
+        catch (Exception e) when (e is COMException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or ArgumentException) { }
         // No match, no shell, or any COM or binding failure all read as false.
         return false;
     }
@@ -141,10 +141,10 @@ internal sealed class WindowsPlatform : BackupPlatform
             if (folder == null) return false;
             folder.InvokeVerb("Eject");
             // Waits at most 20 × 150 ms = 3 s for the drive to disappear before giving up.
-            for (int i = 0; i < 20 && Directory.Exists(root); i++) System.Threading.Thread.Sleep(150);
+            for (int i = 0; i < 20 && Directory.Exists(root); i++) Thread.Sleep(150);
             return !Directory.Exists(root);
         }
-        catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or ArgumentException) { return false; }
+        catch (Exception e) when (e is COMException or InvalidCastException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or ArgumentException) { return false; }
     }
 
     /// <summary>

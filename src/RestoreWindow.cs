@@ -65,7 +65,7 @@ internal sealed class RestoreWindow : ListWindow
             int back = model.Restore(picked);
             // A count lower than the ticked count means some items couldn't be put back; the
             // message says they may have left the Recycle Bin.
-            Valnovik.Common.ValnovikDialogs.Note(this, "KBackup", $"Restored {Fmt.Count(back, "item")}", back == picked.Count ? "They're back where they were." : "Some weren't in the Recycle Bin any more (it may have been emptied).", TaskDialogIcon.Information);
+            ValnovikDialogs.Note(this, "KBackup", $"Restored {Fmt.Count(back, "item")}", back == picked.Count ? "They're back where they were." : "Some weren't in the Recycle Bin any more (it may have been emptied).", TaskDialogIcon.Information);
             Close();
         }, accent: true);
         // Replaces the note when empty, so the window says why the list is blank.

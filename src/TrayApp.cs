@@ -181,7 +181,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
             while (_model.Busy && sw.ElapsedMilliseconds < 4_000)
             {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(30);
+                Thread.Sleep(30);
             }
         }
         FinishQuit();
@@ -198,7 +198,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
         while (_model.Busy && sw.ElapsedMilliseconds < 4_000)
         {
             Application.DoEvents();
-            System.Threading.Thread.Sleep(30);
+            Thread.Sleep(30);
         }
         FinishQuit();
     }
@@ -223,7 +223,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
     }
 
     // ---- Window -----------------------------------------------------------
-    private System.Windows.Forms.IWin32Window? OwnerWindow()
+    private IWin32Window? OwnerWindow()
     {
         // Dialogs parent on whatever window the user is looking at, else the main
         // window when it is visible, else nothing.
@@ -414,7 +414,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
         menu.Items.Add(new ToolStripSeparator());
 
         menu.Items.Add(new ToolStripMenuItem("Support VALNOVIK ♥", null,
-            (_, _) => Valnovik.Common.Browser.OpenSupport(OwnerWindow())));
+            (_, _) => Browser.OpenSupport(OwnerWindow())));
 
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(new ToolStripMenuItem("Quit KBackup", null, (_, _) => Quit()));
