@@ -1008,7 +1008,7 @@ public sealed partial class BackupModel
             lock (_gate)
                 manifests = _extras.Manifests.TryGetValue(p.Id, out var have) ? new(have, StringComparer.Ordinal) : null;
             jobs.Add(new(p.Id, p.Name, original, backup,
-                new SyncRules(volume.IsFat | forgets) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new HashSet<string>(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
+                new SyncRules(volume.IsFat || forgets) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new HashSet<string>(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
         }
         if (jobs.Count == 0)
         {

@@ -39,8 +39,8 @@ namespace KBackupBasic
             // The two buttons differ only in the final Sync flag; each closes the window once the
             // sync has been started.
             AddButton("Close", Close);
-            AddButton("Sync and allow removals", () => { model.Sync(null, SyncTrigger.Manual, false, true); Close(); });
-            AddButton("Sync", () => { model.Sync(null, SyncTrigger.Manual, false, false); Close(); }, accent: true);
+            AddButton("Sync and allow removals", () => { model.Sync(allowLargeRemovals: true); Close(); });
+            AddButton("Sync", () => { model.Sync(); Close(); }, accent: true);
             AddButton("Check again", () => model.Preview());
         }
     }

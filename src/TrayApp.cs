@@ -368,7 +368,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
         if (_model.Busy)
             menu.Items.Add(new ToolStripMenuItem("Stop sync", null, (_, _) => _model.CancelSync()));
         else
-            menu.Items.Add(new ToolStripMenuItem("Sync now", null, (_, _) => _model.Sync(null, SyncTrigger.Manual, false, false))
+            menu.Items.Add(new ToolStripMenuItem("Sync now", null, (_, _) => _model.Sync())
             {
                 Enabled = _model.CanSync
             });
@@ -377,7 +377,7 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
         {
             // The preview is shown in the window.
             ShowWindow();
-            _model.Preview(null);
+            _model.Preview();
         })
         { Enabled = _model.CanSync });
 
@@ -404,10 +404,8 @@ internal sealed class TrayApp : ApplicationContext, IWindowHost
             // System volumes and the this-pc-home entry are never offered for ejecting.
             foreach (var v in _model.Volumes.Where(v => !v.IsSystem && v.Id != VolumeInfo.ThisPcId))
             {
-                // Each handler captures its own drive.
-                var drive = v;
                 eject.DropDownItems.Add(new ToolStripMenuItem(v.DisplayName, null,
-                    (_, _) => Ejector.EjectWithCheck(OwnerWindow(), _model, drive)));
+                    (_, _) => Ejector.EjectWithCheck(OwnerWindow(), _model, v)));
             }
             menu.Items.Add(eject);
         }

@@ -133,18 +133,17 @@ internal static class Ui
         if (string.IsNullOrWhiteSpace(path)) return;
         try
         {
-            string p = path;
-            if (File.Exists(p) || Directory.Exists(p))
+            if (File.Exists(path) || Directory.Exists(path))
             {
                 // ArgumentList quotes the path as its own argument, so spaces in it need no manual
                 // quoting; "/select," must stay the argument just before it.
                 var info = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
                 info.ArgumentList.Add("/select,");
-                info.ArgumentList.Add(p);
+                info.ArgumentList.Add(path);
                 // Only the Process handle is disposed; Explorer keeps running.
                 Process.Start(info)?.Dispose();
             }
-            else if (Path.GetDirectoryName(p) is { } folder && Directory.Exists(folder))
+            else if (Path.GetDirectoryName(path) is { } folder && Directory.Exists(folder))
             {
                 var info = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
                 info.ArgumentList.Add(folder);

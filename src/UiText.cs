@@ -39,7 +39,7 @@ public static class UiText
     }
 
     public static bool CardSubtitleIsWarning(BackupModel m)
-        => m.Busy ? false : (m.Message is not null || m.LastRun is { Ok: false });
+        => !m.Busy && (m.Message is not null || m.LastRun is { Ok: false });
 
     /// <summary>The "drive · pc" top chip.</summary>
     public static (bool Ok, string Text) DriveChip(BackupModel m)
@@ -100,7 +100,7 @@ public static class UiText
     /// Notifications must be on; a manual sync started while the window is in front gets no balloon.
     /// </summary>
     public static bool ShouldNotify(AppConfig config, SyncRun run, bool windowInFront)
-        => config.Notifications && !(run.Trigger == SyncTrigger.Manual & windowInFront);
+        => config.Notifications && !(run.Trigger == SyncTrigger.Manual && windowInFront);
 
     /// <summary>"When · Manual · took 42s · Documents"</summary>
     public static string RunSubtitle(SyncRun run)
