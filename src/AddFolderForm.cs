@@ -89,8 +89,8 @@ internal sealed class AddFolderForm : Form
         // Ticking "another drive" with no folder yet opens the picker at once; cancelling it ticks
         // OneDrive again, so the radio never rests on an empty choice. The two sit in different
         // rows, so each unticks the other.
-        _toOther.CheckedChanged += (_, _) => { if (_toOther.Checked) _toOneDrive.Checked = false; if (_toOther.Checked && _otherRoot == null) PickOther(); Update_(); };
-        _toOneDrive.CheckedChanged += (_, _) => { if (_toOneDrive.Checked) _toOther.Checked = false; Update_(); };
+        _toOther.CheckedChanged += (_, _) => { if (_toOther.Checked) _toOneDrive.Checked = false; if (_toOther.Checked && _otherRoot == null) PickOther(); UpdateState(); };
+        _toOneDrive.CheckedChanged += (_, _) => { if (_toOneDrive.Checked) _toOther.Checked = false; UpdateState(); };
 
         Ui.Add(page, Ui.Text("3  Folder for the backup", FontStyle.Bold, 1.1f), sect);
         _newRow.Controls.Add(_prefix);
@@ -130,8 +130,8 @@ internal sealed class AddFolderForm : Form
 
         _chooseSource.Click += (_, _) => ChooseSource();
         _chooseExisting.Click += (_, _) => ChooseExisting(chosenRow);
-        _useNew.Click += (_, _) => { _chosen = null; chosenRow.Visible = false; _newRow.Visible = true; Update_(); };
-        _name.TextChanged += (_, _) => Update_();
+        _useNew.Click += (_, _) => { _chosen = null; chosenRow.Visible = false; _newRow.Visible = true; UpdateState(); };
+        _name.TextChanged += (_, _) => UpdateState();
         _add.Click += (_, _) => Add();
 
         // Picking an existing folder needs a OneDrive root to start in, so it stays off when none
@@ -139,7 +139,7 @@ internal sealed class AddFolderForm : Form
         _chooseExisting.Enabled = _model.OneDriveRoot != null;
         // Sets the first state: Add disabled and the prompt shown until a source and a destination
         // exist.
-        Update_();
+        UpdateState();
     }
 
     private void BuildPolicy()
@@ -173,7 +173,7 @@ internal sealed class AddFolderForm : Form
         // Clearing the existing pick also means Destination uses the typed name under the new
         // root.
         _chosen = null;            // another home can't use an "existing" folder picked under OneDrive
-        Update_();
+        UpdateState();
     }
 
     /// <summary>Where the backup folder goes: the picked OneDrive folder, or the picked folder instead.</summary>
@@ -197,7 +197,7 @@ internal sealed class AddFolderForm : Form
         return Path.Combine(oneDrive, typed);
     }
 
-    private void Update_()
+    private void UpdateState()
     {
         // The prefix shows the chosen root's folder name only while that root is actually in use.
         _prefix.Text = _toOther.Checked && _otherRoot != null ? $"{PathText.NameOf(_otherRoot)} ›" : "OneDrive ›";
@@ -236,7 +236,7 @@ internal sealed class AddFolderForm : Form
         // The name is refilled from the new source unless an existing folder has been picked and a
         // name is already there.
         if (_name.Text.Length == 0 || _chosen == null) _name.Text = BackupModel.DefaultBackupName(_source);
-        Update_();
+        UpdateState();
     }
 
     private void ChooseExisting(Control chosenRow)
@@ -251,7 +251,7 @@ internal sealed class AddFolderForm : Form
         chosenRow.Visible = true;
         _useNew.Visible = true;
         _error.Text = "";
-        Update_();
+        UpdateState();
     }
 
     private void Add()
@@ -267,10 +267,10 @@ internal sealed class AddFolderForm : Form
         }
         // A non-null result is a message saying why the pair wasn't added; it is shown as is and
         // the dialog stays open.
-        var duplicate = _model.AddPair(_source, dest);
-        if (duplicate is not null)
+        var problem = _model.AddPair(_source, dest);
+        if (problem is not null)
         {
-            _error.Text = duplicate;
+            _error.Text = problem;
             return;
         }
         // AddOnly needs no call; any other policy is applied to every pair with the same source

@@ -5,19 +5,19 @@ public sealed partial class BackupModel
     /// <summary>The pair's drive is connected and its backup folder can be used.</summary>
     private bool Ready(FolderPair p, IReadOnlyList<VolumeInfo> volumes)
     {
-        return Locations.ResolveOriginal(p, volumes, _p).Volume is not null &&
+        return Locations.ResolveOriginal(p, volumes, _platform).Volume is not null &&
                BackupFolderOf(p) is { } backup && BackupFolderProblem(backup) is null;
     }
 
     /// <summary>Matched by id, or by name where either has no id, as the pair's original is found.</summary>
-    private bool IsOnDrive(FolderPair p, VolumeInfo v) => Locations.ResolveOriginal(p, [v], _p).Volume == v;
+    private bool IsOnDrive(FolderPair p, VolumeInfo v) => Locations.ResolveOriginal(p, [v], _platform).Volume == v;
 
     private PairRow MakeRow(FolderPair p, IReadOnlyList<VolumeInfo> volumes, string? root)
     {
         int number;
         lock (_gate) number = _config.Pairs.FindIndex(x => x.Id == p.Id) + 1;
         var backup = Locations.BackupFolder(p, root);
-        return new PairRow(p, number, Locations.ResolveOriginal(p, volumes, _p).Volume is not null,
+        return new PairRow(p, number, Locations.ResolveOriginal(p, volumes, _platform).Volume is not null,
             backup ?? "", backup is not null && Directory.Exists(backup));
     }
 
@@ -27,7 +27,7 @@ public sealed partial class BackupModel
         var back = 0;
         foreach (var item in items)
         {
-            if (!_p.RestoreFromRecycleBin(item.Path)) continue;
+            if (!_platform.RestoreFromRecycleBin(item.Path)) continue;
             back++;
             lock (_gate) _extras.Recycled.Remove(item);
             Log.Write("Restored from the Recycle Bin: " + item.Path);

@@ -22,7 +22,7 @@ public sealed partial class BackupModel
 
     public const string LimitMessage = "";
 
-    private readonly BackupPlatform _p;
+    private readonly BackupPlatform _platform;
     private readonly SynchronizationContext? _ui;
     private readonly object _gate = new();
 
@@ -84,7 +84,7 @@ public sealed partial class BackupModel
 
     public BackupModel(BackupPlatform platform, SynchronizationContext? ui = null)
     {
-        _p = platform;
+        _platform = platform;
         _ui = ui;
         Store = new(platform);
         var config = Store.LoadConfig();
@@ -205,7 +205,7 @@ public sealed partial class BackupModel
     public Log Log => Store.Log;
 
     /// <summary>The platform the model works through.</summary>
-    public BackupPlatform Platform => _p;
+    public BackupPlatform Platform => _platform;
 
     /// <summary>State changed; refresh.</summary>
     public event Action? Changed;
@@ -338,8 +338,8 @@ public sealed partial class BackupModel
     /// <summary>Reads the drives and OneDrive folders again.</summary>
     public void RefreshEnvironment()
     {
-        var volumes = _p.Volumes();
-        var roots = Locations.OneDriveRoots(_p);
+        var volumes = _platform.Volumes();
+        var roots = Locations.OneDriveRoots(_platform);
         lock (_gate)
         {
             _volumes = volumes;
@@ -355,7 +355,7 @@ public sealed partial class BackupModel
         lock (_gate)
         {
             _knownVolumes = Volumes.Select(v => v.Key).ToHashSet(StringComparer.Ordinal);
-            _driveSignature = _p.DriveSignature();
+            _driveSignature = _platform.DriveSignature();
         }
         _holdProfileWrites = true;
         foreach (var v in Volumes) ImportProfileIfNeeded(v);
@@ -518,20 +518,20 @@ public sealed partial class BackupModel
     /// <summary>Where a pair's original currently is, if its drive is connected.</summary>
     public string? OriginalFolder(FolderPair pair)
     {
-        return Locations.ResolveOriginal(pair, Volumes, _p) is var (_, path) ? path : null;
+        return Locations.ResolveOriginal(pair, Volumes, _platform) is var (_, path) ? path : null;
     }
 
     /// <summary>Which drive a pair's original is on, if connected.</summary>
     public VolumeInfo? VolumeOf(FolderPair pair)
     {
-        return Locations.ResolveOriginal(pair, Volumes, _p) is var (v, _) ? v : null;
+        return Locations.ResolveOriginal(pair, Volumes, _platform) is var (v, _) ? v : null;
     }
 
     /// <summary>Which connected drive a folder belongs to, and its path there. The top of
     /// the home folder or of the system drive isn't accepted.</summary>
     public (VolumeInfo Volume, string Relative)? LocateSource(string original)
     {
-        if (Locations.VolumeContaining(original, Volumes, _p) is not { } v) return null;
+        if (Locations.VolumeContaining(original, Volumes, _platform) is not { } v) return null;
         if (PathText.Relative(original, v.Root) is not { } rel) return null;
         if (rel.Length == 0 && (v.Id == VolumeInfo.ThisPcId || v.IsSystem)) return null;
         return (v, rel);
@@ -844,7 +844,7 @@ public sealed partial class BackupModel
     /// is unchanged, unless forced.</summary>
     public void NoticeDriveChanges(bool force = false)
     {
-        var signature = _p.DriveSignature();
+        var signature = _platform.DriveSignature();
         List<VolumeInfo> cameBack;
         lock (_gate)
         {
@@ -984,7 +984,7 @@ public sealed partial class BackupModel
         var root = OneDriveRoot;
         foreach (var p in pairs)
         {
-            var resolved = Locations.ResolveOriginal(p, volumes, _p);
+            var resolved = Locations.ResolveOriginal(p, volumes, _platform);
             if (resolved is not ({ } volume, { } original))
             {
                 notes.Add($"“{p.Name}” was skipped: the drive “{p.VolumeName}” isn't connected.");
@@ -1002,13 +1002,13 @@ public sealed partial class BackupModel
             }
             // FAT on either side keeps coarse times; for the backup, the innermost volume
             // holding it decides.
-            var forgets = volumes.Where(v => PathText.IsInsideOrSame(backup, v.Root))
+            var backupIsFat = volumes.Where(v => PathText.IsInsideOrSame(backup, v.Root))
                 .OrderByDescending(v => v.Root.Length).FirstOrDefault()?.IsFat ?? false;
             HashSet<string>? manifests;
             lock (_gate)
                 manifests = _extras.Manifests.TryGetValue(p.Id, out var have) ? new(have, StringComparer.Ordinal) : null;
             jobs.Add(new(p.Id, p.Name, original, backup,
-                new SyncRules(volume.IsFat || forgets) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new HashSet<string>(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
+                new SyncRules(volume.IsFat || backupIsFat) { Direction = p.Direction, Policy = p.Policy, OneDriveNames = root is not null && PathText.IsInsideOrSame(backup, root), Excluded = new HashSet<string>(p.Excluded ?? [], StringComparer.Ordinal), Manifest = manifests }));
         }
         if (jobs.Count == 0)
         {
@@ -1032,7 +1032,7 @@ public sealed partial class BackupModel
         var hook = AfterEachCopy;
         Task.Run(() =>
         {
-            var runner = new SyncRunner(jobs, _p, cts.Token, trigger, progress =>
+            var runner = new SyncRunner(jobs, _platform, cts.Token, trigger, progress =>
             {
                 Post(() =>
                 {
@@ -1104,7 +1104,7 @@ public sealed partial class BackupModel
         var profile = Store.ReadProfile(v.Root);
         if (profile is null || profile.Pairs.Count == 0) return;
         // Another computer's choices are taken only when sharing is on.
-        if (profile.Machine != _p.MachineId && !Config.ShareProfiles)
+        if (profile.Machine != _platform.MachineId && !Config.ShareProfiles)
         { Log.Write("Ignored the folder choices saved on “" + v.DisplayName + "” by another computer (sharing with a second PC is switched off in Settings)."); return; }
         var added = 0;
         UpdateConfig(c =>

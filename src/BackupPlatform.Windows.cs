@@ -112,8 +112,8 @@ internal sealed class WindowsPlatform : BackupPlatform
                 {
                     // Menu names carry "&" accelerator marks, e.g. "&Restore", which are stripped
                     // before comparing.
-                    string name2 = ((string)verb.Name).Replace("&", "");
-                    if (name2.Equals("Restore", StringComparison.OrdinalIgnoreCase) || name2.Equals("Undelete", StringComparison.OrdinalIgnoreCase))
+                    string verbName = ((string)verb.Name).Replace("&", "");
+                    if (verbName.Equals("Restore", StringComparison.OrdinalIgnoreCase) || verbName.Equals("Undelete", StringComparison.OrdinalIgnoreCase))
                     { verb.DoIt(); return true; }
                 }
                 // Returns true once a verb has been invoked; whether the item actually came back

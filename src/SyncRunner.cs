@@ -246,7 +246,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
     private void Execute(SyncJob job, PairPlan plan, SyncRun run)
     {
         var manifest = new HashSet<string>(StringComparer.Ordinal);
-        int okUnderPair = 0, failed = plan.Problems.Count;
+        int copied = 0, failed = plan.Problems.Count;
         long bytes = 0;
         string? aborted = null;
 
@@ -279,7 +279,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
                 Directory.CreateDirectory(Path.GetDirectoryName(c.To)!);
                 Copier.CopyFile(c.From, c.To, c.MTimeUtc, platform, token,
                     n => { _progress = _progress with { BytesDone = baseBytes + n }; Emit(); });
-                okUnderPair++;
+                copied++;
                 bytes += c.Size;
                 run.FilesCopied++;
                 run.BytesCopied += c.Size;
@@ -316,19 +316,19 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
             AfterEachCopy?.Invoke(c.Rel);
         }
 
-        var keptAtHome = new HashSet<string>(StringComparer.Ordinal);
+        var held = new HashSet<string>(StringComparer.Ordinal);
         if (plan.Removals.Count > 0 && !token.IsCancellationRequested && run.Fatal is null)
         {
             // Any copy or folder failure in this pass holds every removal; their keys go to
-            // keptAtHome so the manifest still remembers them for the next sync.
+            // held so the manifest still remembers them for the next sync.
             if (failed > plan.Problems.Count)
             {
-                foreach (PlannedRemoval r in plan.Removals) keptAtHome.UnionWith(r.Keys);
+                foreach (PlannedRemoval r in plan.Removals) held.UnionWith(r.Keys);
                 run.Notes.Add(job.Name + ": nothing was moved to the Recycle Bin because some files couldn't be copied. It will be done on the next successful sync.");
             }
             else if (plan.IsLargeRemoval && !AllowLargeRemovals)
             {
-                foreach (PlannedRemoval r in plan.Removals) keptAtHome.UnionWith(r.Keys);
+                foreach (PlannedRemoval r in plan.Removals) held.UnionWith(r.Keys);
                 run.HeldRemovals += plan.RemovalFileCount;
                 // Removals in a pair all go the same way, so the first one's side names the
                 // direction.
@@ -343,12 +343,12 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
                     Emit();
                     try
                     {
-                        // Items under the OneDrive root are passed as atHome and aren't added to
-                        // Recycled.
-                        bool atHome = OneDriveRoot is not null && PathText.IsInsideOrSame(removal.Path, OneDriveRoot);
-                        platform.Recycle(removal.Path, atHome);
+                        // Items under the OneDrive root are passed as insideOneDrive and aren't
+                        // added to Recycled.
+                        bool insideOneDrive = OneDriveRoot is not null && PathText.IsInsideOrSame(removal.Path, OneDriveRoot);
+                        platform.Recycle(removal.Path, insideOneDrive);
                         run.FilesRemoved += removal.FileCount;
-                        if (!atHome) Recycled.Add((job.PairId, removal.Path));
+                        if (!insideOneDrive) Recycled.Add((job.PairId, removal.Path));
                         // Totals keep growing past the cap; only the per-item list stops, with
                         // ChangesOmitted counting the rest.
                         if (run.Changes.Count < MaxRecordedChanges)
@@ -359,7 +359,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
                         or InvalidOperationException)
                     {
                         failed++;
-                        keptAtHome.UnionWith(removal.Keys);
+                        held.UnionWith(removal.Keys);
                         run.Errors.Add($"{job.Name}/{removal.Rel}: couldn't move it to the Recycle Bin ({ex.Message})");
                     }
                 }
@@ -375,7 +375,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
             // Only what is actually there after this pass may become "synced".
             var nextManifest = new HashSet<string>(plan.Synced, StringComparer.Ordinal);
             nextManifest.UnionWith(manifest);
-            nextManifest.UnionWith(keptAtHome);
+            nextManifest.UnionWith(held);
             // Entries of the prior manifest under each carried prefix are kept; an empty prefix
             // carries it all, and the "/" checks keep "a" from matching "ab".
             if (job.Rules.Manifest is { } prior)
@@ -393,7 +393,7 @@ public sealed class SyncRunner(IReadOnlyList<SyncJob> jobs, BackupPlatform platf
 
         if (token.IsCancellationRequested) aborted = "Cancelled";
         // Copied and Bytes count only files that finished; Errors includes the planner's problems.
-        run.PairResults.Add(new PairResult { PairId = job.PairId, Name = job.Name, Copied = okUnderPair, Bytes = bytes, Errors = failed, Note = aborted });
+        run.PairResults.Add(new PairResult { PairId = job.PairId, Name = job.Name, Copied = copied, Bytes = bytes, Errors = failed, Note = aborted });
     }
 
     private static void Record(SyncRun run, SyncJob job, PlannedCopy c)
