@@ -9,7 +9,7 @@ public enum ActivitySectionKind
     /// <summary>Problems to look at: per-file failures and warnings.</summary>
     Problems,
 
-    /// <summary>What the run changed, in longer words: new sets and pairs, moves, retired names.</summary>
+    /// <summary>What is worth knowing in longer words: pairs skipped, removals held, items left alone.</summary>
     Notes,
 
     /// <summary>Things a person has to decide and do by hand.</summary>

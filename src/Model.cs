@@ -16,17 +16,17 @@ public sealed class Extras
     /// to ever delete anything we did not write.</summary>
     public Dictionary<Guid, List<string>> Manifests { get; set; } = new();
 
-    /// <summary>What Explore Older took.</summary>
+    /// <summary>What syncs sent to the Recycle Bin, for Restore.</summary>
     public List<RecycledItem> Recycled { get; set; } = new();
 
-    /// <summary>What Explore New refreshed.</summary>
+    /// <summary>The updates inbox: what syncs copied in.</summary>
     public List<UpdatedItem> Updates { get; set; } = new();
 }
 
-/// <summary>One item Explore Older sent to the user's Recycle Bin.</summary>
+/// <summary>One item a sync sent to the user's Recycle Bin.</summary>
 public sealed record RecycledItem(Guid PairId, string Path, DateTime WhenUtc);
 
-/// <summary>One item Explore New refreshed.</summary>
+/// <summary>One file a sync copied in, for the updates inbox.</summary>
 public sealed record UpdatedItem(Guid PairId, string PairName, string Path, string RelPath, DateTime WhenUtc);
 
 /// <summary>

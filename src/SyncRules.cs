@@ -21,9 +21,9 @@ public sealed record SyncRules(bool FatTimeQuirk)
     public IReadOnlySet<string> Excluded { get; init; } = new HashSet<string>();
     public IReadOnlySet<string>? Manifest { get; init; }
 
-    /// <summary>True when Policy alone says how candidates are judged - Exact Copy mode.</summary>
+    /// <summary>One way and more than add-only: the sync follows deletes, by a manifest of what it wrote.</summary>
     public bool ExactCopy => Policy != MirrorPolicy.AddOnly && Direction != SyncDirection.Both;
 
-    /// <summary>The bijection verdicts and the orphan list - Exact Copy mode only, in the configured direction.</summary>
+    /// <summary>An identical copy, one way: anything on the receiving side that the other side lacks goes, whoever wrote it.</summary>
     public bool StrictMirror => Policy == MirrorPolicy.Identical && Direction != SyncDirection.Both;
 }
